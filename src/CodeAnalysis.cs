@@ -51,7 +51,7 @@ namespace AiToolbox.Editor
         /// line break. With codeFinished false, the closing fence goes only if an opening one was
         /// present.
         /// </summary>
-        public static string TrimMarkdownCodeMarkers(string code, bool codeFinished)
+        public static string TrimMarkdownCodeMarkers(string code, bool codeFinished = false)
         {
             var startsWithMarkers = code.StartsWith("```");
             if (startsWithMarkers)

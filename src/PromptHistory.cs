@@ -13,7 +13,7 @@ namespace AiToolbox.Editor
     {
         private static readonly int MaxHistorySize = 100;
 
-        public static void AddChatGpt(string corePrompt, AssetType type, float temperature, GameObject targetGameObject, DefaultAsset targetFolder, AssetImporter editedFile)
+        public static void AddChatGpt(string corePrompt, AssetType type, float temperature, GameObject targetGameObject, DefaultAsset targetFolder, AssetImporter editedFile = null)
         {
             var history = GetHistory();
             // Skips the new prompt if its text equals the most recent entry. Other fields, such as
