@@ -1,0 +1,303 @@
+using System;
+using UnityEditor;
+using UnityEngine;
+
+namespace AiToolbox.Editor
+{
+    /// <summary>
+    /// Asks for a prompt and streams the generated script, shader or UI document into a
+    /// StreamingResultsWindow.
+    /// </summary>
+    internal sealed class PromptWindow : EditorWindow
+    {
+        private static readonly Vector2 WindowSize = new Vector2(500, 300);
+
+        private bool _advancedOptionsExpanded;
+        private bool _saveToHistory;
+        private Chatbot _chatbot;
+        private float _temperature;
+        private int _timeout;
+        private Vector2 _scrollPosition;
+        private string _prompt = "";
+        // Null unless the window continues from generated code (Follow-up).
+        private string _followUpCode;
+        private AssetType _type;
+        private GameObject _targetGameObject;
+        private DefaultAsset _targetFolder;
+        private AssetImporter _targetFile;
+
+        public static PromptWindow ShowWindow(AssetType type, GameObject targetGameObject, DefaultAsset targetFolder, AssetImporter targetFile, string title)
+        {
+            var window = GetWindow<PromptWindow>(true, title);
+            window.Initialize(type, targetGameObject, targetFolder, targetFile);
+            window.position = new Rect(EditorGUIUtility.GetMainWindowPosition().center - WindowSize / 2, WindowSize);
+            window.Show();
+            return window;
+        }
+
+        private void Initialize(AssetType type, GameObject targetGameObject, DefaultAsset targetFolder, AssetImporter targetFile)
+        {
+            _type = type;
+            _targetGameObject = targetGameObject;
+            _targetFolder = targetFolder;
+            _targetFile = targetFile;
+            _followUpCode = null;
+
+            _saveToHistory = EditorPrefsService.GetSaveToHistory();
+            _chatbot = EditorPrefsService.GetChatbot();
+            _temperature = Settings.instance.temperature;
+            // A timeout of 0 means no limit in this window.
+            _timeout = Settings.instance.useTimeout ? Settings.instance.timeout : 0;
+
+            _prompt = EditorPrefsService.GetPrompt(targetGameObject, targetFile);
+        }
+
+        public void SetFollowUpContext(string code)
+        {
+            _followUpCode = code;
+            _prompt = EditorPrefsService.GetFollowUpPrompt();
+        }
+
+        internal static bool IsApiKeyOk(Chatbot chatbot) => chatbot switch
+        {
+            Chatbot.ChatGpt => Settings.OpenAiKeyOk || Settings.PawanKeyOk || Settings.IsCustomServer,
+            Chatbot.Azure => Settings.AzureKeyOk,
+            Chatbot.Gemini => Settings.GeminiKeyOk,
+            _ => throw new ArgumentOutOfRangeException()
+        };
+
+        private void OnGUI()
+        {
+            // Enable gui at the start of the frame
+            GUI.enabled = true;
+
+            // Unlike the image window this does not return: the chatbot is chosen in the advanced
+            // options below, so they must stay reachable.
+            var apiKeyOk = IsApiKeyOk(_chatbot);
+            if (!apiKeyOk)
+            {
+                EditorGUILayout.HelpBox($"{_chatbot.Name()} API Key hasn't been set. Please check the project settings.", MessageType.Error);
+                if (GUILayout.Button("Open Project Settings"))
+                {
+                    SettingsService.OpenProjectSettings("Project/AI Toolbox");
+                    Close();
+                    return;
+                }
+            }
+
+            if (_followUpCode != null)
+                EditorGUILayout.LabelField("Follow-up: describe what to change in the generated code.");
+
+            _scrollPosition = EditorGUILayout.BeginScrollView(_scrollPosition);
+            _prompt = EditorGUILayout.TextArea(_prompt, new GUIStyle(EditorStyles.textArea) { wordWrap = true },
+                GUILayout.ExpandHeight(true));
+            EditorGUILayout.EndScrollView();
+
+            // Show history picker
+            EditorGUILayout.BeginHorizontal();
+            GUILayout.FlexibleSpace();
+            var prevIcon = EditorGUIUtility.IconContent("Animation.PrevKey");
+            prevIcon.tooltip = "Previous prompt from history";
+            var nextIcon = EditorGUIUtility.IconContent("Animation.NextKey");
+            nextIcon.tooltip = "Next prompt from history";
+            var prompts = PromptHistory.Get();
+            if (prompts.Length == 0 || (prompts.Length == 1 && prompts[0].text == _prompt))
+                GUI.enabled = false;
+            var historyIndex = -1;
+            for (var i = 0; i < prompts.Length; i++)
+            {
+                if (prompts[i].text == _prompt)
+                {
+                    historyIndex = i;
+                    break;
+                }
+            }
+
+            // The last index is the oldest prompt, so Previous is disabled there.
+            if (historyIndex == prompts.Length - 1)
+                GUI.enabled = false;
+            if (GUILayout.Button(prevIcon, EditorStyles.miniButtonLeft))
+            {
+                _prompt = historyIndex < 0 ? prompts[0].text : prompts[(historyIndex + 1) % prompts.Length].text;
+                GUI.FocusControl(null);
+            }
+
+            GUI.enabled = true;
+            if (historyIndex < 0 || string.IsNullOrEmpty(_prompt) || historyIndex == 0)
+                GUI.enabled = false;
+            if (GUILayout.Button(nextIcon, EditorStyles.miniButtonRight))
+            {
+                // From the newest entry Next clears the prompt.
+                _prompt = historyIndex == 0 ? "" : prompts[(historyIndex - 1 + prompts.Length) % prompts.Length].text;
+                GUI.FocusControl(null);
+            }
+
+            GUI.enabled = true;
+
+            EditorGUILayout.EndHorizontal();
+
+            // Collapsible advanced options
+            var advancedOptionsContent = new GUIContent("Advanced Options", "Override the default script generation settings.");
+            _advancedOptionsExpanded = EditorGUILayout.Foldout(_advancedOptionsExpanded, advancedOptionsContent);
+            if (_advancedOptionsExpanded)
+            {
+                EditorGUILayout.BeginVertical(EditorStyles.helpBox);
+
+                // Chatbot, remembered for the next generation
+                var chatbotContent = new GUIContent("Chatbot", "The chatbot that generates the code. Each chatbot is configured in the project settings.");
+                var chatbot = (Chatbot)EditorGUILayout.Popup(chatbotContent, (int)_chatbot,
+                    new[] { Chatbot.ChatGpt.Name(), Chatbot.Azure.Name(), Chatbot.Gemini.Name() });
+                if (chatbot != _chatbot)
+                {
+                    _chatbot = chatbot;
+                    EditorPrefsService.SetChatbot(_chatbot);
+                }
+
+                // Temperature
+                var temperatureTooltip =
+                    "Higher values make the output more random, lower values more focused and deterministic.\nCurrent default temperature (set in the project settings): " +
+                    Settings.instance.temperature;
+                _temperature = EditorGUILayout.Slider(new GUIContent("Temperature", temperatureTooltip), _temperature, 0f, 1f);
+
+                // Timeout
+                var timeoutTooltip =
+                    $"The maximum time in seconds to wait for a response from {_chatbot.Name()}. If {_chatbot.Name()} doesn't respond within the timeout, the script generation fails.\nCurrent default timeout (set in the project settings): " +
+                    (Settings.instance.useTimeout
+                        ? $"{Settings.instance.timeout} seconds."
+                        : "unlimited.");
+                var useTimeout = EditorGUILayout.ToggleLeft(new GUIContent("Timeout", timeoutTooltip), _timeout > 0);
+
+                // Turning the timeout back on starts from the project default instead of 0, which
+                // would mean no timeout.
+                if (useTimeout && _timeout == 0)
+                    _timeout = Settings.instance.timeout;
+
+                EditorGUI.indentLevel++;
+                _timeout = useTimeout ? EditorGUILayout.IntSlider("Seconds", _timeout, 1, 180) : 0;
+                EditorGUI.indentLevel--;
+
+                // Save to history
+                const string saveToHistoryTooltip =
+                    "Enable this option to save the generated script to the history. History can be accessed with the button below or in the project settings.";
+                var saveToHistoryContent = new GUIContent("Save to history", saveToHistoryTooltip);
+                _saveToHistory = EditorGUILayout.ToggleLeft(saveToHistoryContent, _saveToHistory);
+                EditorPrefsService.SetSaveToHistory(_saveToHistory);
+
+                EditorGUILayout.EndVertical();
+                EditorGUILayout.BeginHorizontal();
+                GUILayout.FlexibleSpace();
+
+                if (GUILayout.Button("How to write prompts", EditorStyles.miniButton))
+                    Application.OpenURL("https://docs.example/how-to-write-prompts/");
+                if (GUILayout.Button("Settings", EditorStyles.miniButton))
+                    SettingsService.OpenProjectSettings("Project/AI Toolbox");
+                if (GUILayout.Button("History", EditorStyles.miniButton))
+                    PromptHistoryWindow.ShowWindow();
+
+                EditorGUILayout.EndHorizontal();
+            }
+
+            GUI.enabled = apiKeyOk;
+            var generateContent = new GUIContent("Generate", "Starts the generation. [Ctrl+Enter / Cmd+Enter]");
+            // Ctrl or Cmd with Return triggers the same path as the Generate button.
+            var isHotKeyDown = apiKeyOk && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Return &&
+                               (Event.current.modifiers & (EventModifiers.Control | EventModifiers.Command)) != 0;
+            if (GUILayout.Button(generateContent) || isHotKeyDown)
+                HandleSubmit();
+
+            GUI.enabled = true;
+
+            if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape)
+                Close();
+        }
+
+        private void HandleSubmit()
+        {
+            // The prompt is stored before the request, so Initialize restores it the next time
+            // the window opens.
+            if (_followUpCode != null)
+                EditorPrefsService.SetFollowUpPrompt(_prompt);
+            else
+                EditorPrefsService.SetPrompt(_prompt, _targetGameObject, _targetFile);
+
+            if (_saveToHistory)
+                PromptHistory.AddChatGpt(_prompt, _type, _temperature, _targetGameObject, _targetFolder, _targetFile);
+
+            // Only a script or shader target is code to change; a prefab target only receives the
+            // new component.
+            var code = _followUpCode ??
+                       (_targetFile is MonoImporter || _targetFile is ShaderImporter ? AssetService.Load(_targetFile) : null);
+            var fullPrompt = PromptBuilder.Compose(_type, _prompt, code);
+
+            DevLog.M($"Core prompt: {_prompt}\n Full prompt: {fullPrompt}");
+
+            var window = GetWindow<StreamingResultsWindow>(true);
+
+            // Only errors thrown while starting the request land here. The one that throws (the
+            // user is not signed in) has already closed the results window through the failure
+            // callback.
+            try
+            {
+                // Gemini does not stream deltas. Each partial result replaces the whole code
+                // through SetCode instead of being appended.
+                Action cancelCallback = _chatbot switch
+                {
+                    Chatbot.ChatGpt => ChatGptService.StreamQuery(fullPrompt,
+                        _temperature,
+                        _timeout,
+                        Settings.instance.chatGptModel,
+                        delta => window.AddDelta(delta),
+                        _ => window.OnScriptGenerationCompleted(),
+                        () => window.Close()),
+
+                    Chatbot.Azure => AzureService.StreamQuery(fullPrompt,
+                        _temperature,
+                        _timeout,
+                        delta => window.AddDelta(delta),
+                        text =>
+                        {
+                            window.SetCode(text);
+                            window.OnScriptGenerationCompleted();
+                        },
+                        () => window.Close()),
+
+                    Chatbot.Gemini => Gemini.SendRequest(fullPrompt,
+                        _temperature,
+                        _timeout,
+                        Settings.instance.geminiModel,
+                        text => window.SetCode(text),
+                        text =>
+                        {
+                            window.SetCode(text);
+                            window.OnScriptGenerationCompleted();
+                        },
+                        () => window.Close()),
+
+                    _ => throw new ArgumentOutOfRangeException()
+                };
+
+                // The same targets are passed in follow-up mode, so the result is a new file
+                // unless a target file was given.
+                window.Initialize(cancelCallback, _chatbot, _type, _targetGameObject, _targetFolder, _targetFile);
+                window.Show();
+                Close();
+            }
+            catch (Exception e)
+            {
+                Debug.Log($"<color=red><b>{_chatbot.Name()}</b> Error:</color> {e.Message}");
+            }
+        }
+
+        private void OnEnable()
+        {
+            // The window closes after a script reload, so it is not left with callbacks from
+            // before the reload.
+            AssemblyReloadEvents.afterAssemblyReload += Close;
+        }
+
+        private void OnDisable()
+        {
+            AssemblyReloadEvents.afterAssemblyReload -= Close;
+        }
+    }
+}
