@@ -1,0 +1,49 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Tests
+{
+    /// <summary>
+    /// Answers every request on 127.0.0.1 with one status and body, sent in the chunks given, each
+    /// flushed on its own, so a test can give a client any answer a service might.
+    /// </summary>
+    public sealed class StubServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        public StubServer(int status, params string[] chunks)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            _listener.Prefixes.Add(Address + "/");
+            _listener.Start();
+            _listener.BeginGetContext(result =>
+            {
+                var response = _listener.EndGetContext(result).Response;
+                response.StatusCode = status;
+                response.SendChunked = true;
+                foreach (var chunk in chunks)
+                {
+                    var bytes = Encoding.UTF8.GetBytes(chunk);
+                    response.OutputStream.Write(bytes);
+                    response.OutputStream.Flush();
+                    Thread.Sleep(30);
+                }
+
+                response.Close();
+            }, null);
+        }
+
+        public string Address { get; }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+    }
+}
