@@ -15,8 +15,6 @@ namespace Tests
     /// </summary>
     public sealed class Project : IDisposable
     {
-        private static readonly string Root = Directory.GetCurrentDirectory();
-
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "editor-tests", Guid.NewGuid().ToString("N"));
         public readonly EditorSession Editor;
 
@@ -45,6 +43,7 @@ namespace Tests
         {
             Settings.instance.openAiApiKey = Cipher.Hide(openAi, "tester");
             Settings.instance.azureApiKey = Cipher.Hide(azure, "tester");
+            Settings.instance.azureRegion = "eastus";
             Settings.instance.azureEndpoint = "https://test.openai.azure.com";
             Settings.instance.azureDeploymentName = "gpt";
             Settings.instance.geminiApiKey = Cipher.Hide(gemini, "tester");
@@ -53,7 +52,7 @@ namespace Tests
         public void Dispose()
         {
             Editor.Dispose();
-            Directory.SetCurrentDirectory(Root);
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             Directory.Delete(Folder, true);
         }
     }

@@ -1,7 +1,7 @@
 // Stands in for the Unity editor program: opens a project folder, loads the editor extension
 // (Assembly-CSharp-Editor), runs its [InitializeOnLoad] classes, starts the stand-in AI services and
 // points the fixed service hosts at them, and runs the commands below, printing the console log.
-//   menus | menu PATH | context PATH TARGET (an asset path, or GAMEOBJECT/COMPONENT)
+//   menus | menu PATH (or its last parts) | context PATH TARGET (an asset path, or GAMEOBJECT/COMPONENT)
 //   select ASSETPATH | object NAME | inspect | settings
 //   windows | show [N] | click LABEL|N | type LABEL|N TEXT (\n for a new line) | toggle LABEL|N | choose LABEL|N OPTION
 //   key KEY [ctrl] | wait [SECONDS] | quit
@@ -198,7 +198,8 @@ namespace EditorHost
 
         private void RunMenu(string path, MenuCommand command)
         {
-            var item = MenuItems().FirstOrDefault(m => string.Equals(m.path, path, StringComparison.OrdinalIgnoreCase));
+            var item = MenuItems().FirstOrDefault(m => string.Equals(m.path, path, StringComparison.OrdinalIgnoreCase)
+                                                      || m.path.EndsWith("/" + path, StringComparison.OrdinalIgnoreCase));
             if (item.method == null)
             {
                 Print($"No menu item {path}.");
