@@ -93,48 +93,7 @@ namespace AiToolbox.Editor
                 GUILayout.ExpandHeight(true));
             EditorGUILayout.EndScrollView();
 
-            // Show history picker
-            EditorGUILayout.BeginHorizontal();
-            GUILayout.FlexibleSpace();
-            var prevIcon = EditorGUIUtility.IconContent("Animation.PrevKey");
-            prevIcon.tooltip = "Previous prompt from history";
-            var nextIcon = EditorGUIUtility.IconContent("Animation.NextKey");
-            nextIcon.tooltip = "Next prompt from history";
-            var prompts = PromptHistory.Get();
-            if (prompts.Length == 0 || (prompts.Length == 1 && prompts[0].text == _prompt))
-                GUI.enabled = false;
-            var historyIndex = -1;
-            for (var i = 0; i < prompts.Length; i++)
-            {
-                if (prompts[i].text == _prompt)
-                {
-                    historyIndex = i;
-                    break;
-                }
-            }
-
-            // The last index is the oldest prompt, so Previous is disabled there.
-            if (historyIndex == prompts.Length - 1)
-                GUI.enabled = false;
-            if (GUILayout.Button(prevIcon, EditorStyles.miniButtonLeft))
-            {
-                _prompt = historyIndex < 0 ? prompts[0].text : prompts[(historyIndex + 1) % prompts.Length].text;
-                GUI.FocusControl(null);
-            }
-
-            GUI.enabled = true;
-            if (historyIndex < 0 || string.IsNullOrEmpty(_prompt) || historyIndex == 0)
-                GUI.enabled = false;
-            if (GUILayout.Button(nextIcon, EditorStyles.miniButtonRight))
-            {
-                // From the newest entry Next clears the prompt.
-                _prompt = historyIndex == 0 ? "" : prompts[(historyIndex - 1 + prompts.Length) % prompts.Length].text;
-                GUI.FocusControl(null);
-            }
-
-            GUI.enabled = true;
-
-            EditorGUILayout.EndHorizontal();
+            _prompt = PromptHistoryPicker.Draw(_prompt, true);
 
             // Collapsible advanced options
             var advancedOptionsContent = new GUIContent("Advanced Options", "Override the default script generation settings.");
@@ -238,43 +197,7 @@ namespace AiToolbox.Editor
             // callback.
             try
             {
-                // Gemini does not stream deltas. Each partial result replaces the whole code
-                // through SetCode instead of being appended.
-                Action cancelCallback = _chatbot switch
-                {
-                    Chatbot.ChatGpt => ChatGptService.StreamQuery(fullPrompt,
-                        _temperature,
-                        _timeout,
-                        Settings.instance.chatGptModel,
-                        delta => window.AddDelta(delta),
-                        _ => window.OnScriptGenerationCompleted(),
-                        () => window.Close()),
-
-                    Chatbot.Azure => AzureService.StreamQuery(fullPrompt,
-                        _temperature,
-                        _timeout,
-                        delta => window.AddDelta(delta),
-                        text =>
-                        {
-                            window.SetCode(text);
-                            window.OnScriptGenerationCompleted();
-                        },
-                        () => window.Close()),
-
-                    Chatbot.Gemini => Gemini.SendRequest(fullPrompt,
-                        _temperature,
-                        _timeout,
-                        Settings.instance.geminiModel,
-                        text => window.SetCode(text),
-                        text =>
-                        {
-                            window.SetCode(text);
-                            window.OnScriptGenerationCompleted();
-                        },
-                        () => window.Close()),
-
-                    _ => throw new ArgumentOutOfRangeException()
-                };
+                var cancelCallback = window.StreamFrom(_chatbot, fullPrompt, _temperature, _timeout);
 
                 // The same targets are passed in follow-up mode, so the result is a new file
                 // unless a target file was given.

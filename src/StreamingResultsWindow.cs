@@ -570,45 +570,7 @@ namespace AiToolbox.Editor
                     
                     DevLog.M(requestPrompt);
 
-                    // Gemini does not stream deltas. Each partial result replaces the whole code
-                    // through SetCode instead of being appended.
-                    Action cancelCallback = _chatbot switch
-                    {
-                        Chatbot.ChatGpt => ChatGptService.StreamQuery(requestPrompt,
-                            0,
-                            Settings.instance.timeout,
-                            Settings.instance.chatGptModel,
-    
-                            delta => window.AddDelta(delta),
-                            _ => window.OnScriptGenerationCompleted(),
-                            () => window.Close()),
-                        
-                        Chatbot.Azure => AzureService.StreamQuery(requestPrompt,
-                            0,
-                            Settings.instance.timeout,
-
-                            delta => window.AddDelta(delta),
-                            text =>
-                            {
-                                window.SetCode(text);
-                                window.OnScriptGenerationCompleted();
-                            },
-                            () => window.Close()),
-                        
-                        Chatbot.Gemini => Gemini.SendRequest(requestPrompt,
-                            0,
-                            Settings.instance.timeout,
-                            Settings.instance.geminiModel,
-                            text => window.SetCode(text),
-                            text =>
-                            {
-                                window.SetCode(text);
-                                window.OnScriptGenerationCompleted();
-                            },
-                            () => window.Close()),
-                        
-                        _ => throw new ArgumentOutOfRangeException()
-                    };
+                    Action cancelCallback = window.StreamFrom(_chatbot, requestPrompt, 0, Settings.instance.timeout);
 
                     // Initialize resets all state and reads the target file from disk.
                     // SetRevertState must come after it, or the original pre-edit text would be
@@ -729,6 +691,51 @@ namespace AiToolbox.Editor
             }
             
             Space();
+        }
+
+        /// <summary>
+        /// Streams the chatbot's answer to the prompt into this window; returns the callback that
+        /// cancels it.
+        /// </summary>
+        public Action StreamFrom(Chatbot chatbot, string prompt, float temperature, int timeout)
+        {
+            // Gemini does not stream deltas. Each partial result replaces the whole code
+            // through SetCode instead of being appended.
+            return chatbot switch
+            {
+                Chatbot.ChatGpt => ChatGptService.StreamQuery(prompt,
+                    temperature,
+                    timeout,
+                    Settings.instance.chatGptModel,
+                    delta => AddDelta(delta),
+                    _ => OnScriptGenerationCompleted(),
+                    () => Close()),
+                
+                Chatbot.Azure => AzureService.StreamQuery(prompt,
+                    temperature,
+                    timeout,
+                    delta => AddDelta(delta),
+                    text =>
+                    {
+                        SetCode(text);
+                        OnScriptGenerationCompleted();
+                    },
+                    () => Close()),
+                
+                Chatbot.Gemini => Gemini.SendRequest(prompt,
+                    temperature,
+                    timeout,
+                    Settings.instance.geminiModel,
+                    text => SetCode(text),
+                    text =>
+                    {
+                        SetCode(text);
+                        OnScriptGenerationCompleted();
+                    },
+                    () => Close()),
+                
+                _ => throw new ArgumentOutOfRangeException()
+            };
         }
 
         public void AddDelta(string delta)
