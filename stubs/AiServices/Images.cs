@@ -19,15 +19,8 @@ namespace AiServices
         /// <summary>"512x512" → (512, 512); no size gives the service's default 1024x1024.</summary>
         public static (int width, int height) ParseSize(string size)
         {
-            if (string.IsNullOrEmpty(size))
-                return (1024, 1024);
-
-            var parts = size.Split('x');
-            if (parts.Length == 2 && int.TryParse(parts[0], out var width) && int.TryParse(parts[1], out var height) &&
-                width > 0 && height > 0 && width <= 4096 && height <= 4096)
-                return (width, height);
-
-            throw new FormatException($"'{size}' is not a valid size, e.g. '512x512'.");
+            var parts = (string.IsNullOrEmpty(size) ? "1024x1024" : size).Split('x');
+            return (int.Parse(parts[0]), int.Parse(parts[1]));
         }
 
         public static byte[] Generate(string prompt, int width, int height)

@@ -40,7 +40,6 @@ namespace AiServices
         private readonly WebApplication _app;
         private readonly ConcurrentDictionary<string, byte[]> _images = new ConcurrentDictionary<string, byte[]>();
         private int _nextId;
-        private int _disposed;
 
         private StandInServices(int port)
         {
@@ -79,9 +78,6 @@ namespace AiServices
 
         public void Dispose()
         {
-            if (Interlocked.Exchange(ref _disposed, 1) == 1)
-                return;
-
             Task.Run(async () =>
             {
                 await _app.StopAsync();
@@ -102,19 +98,13 @@ namespace AiServices
                 return;
 
             var model = GetString(body.Value, "model") ?? "";
-            var messages = body.Value.TryGetProperty("messages", out var list) && list.ValueKind == JsonValueKind.Array
-                ? list.EnumerateArray().ToList()
-                : new List<JsonElement>();
-            var lastUser = messages.LastOrDefault(m => GetString(m, "role") == "user");
-            var message = lastUser.ValueKind == JsonValueKind.Object ? GetString(lastUser, "content") ?? "" : "";
-            var reply = Replies.For(message);
+            var reply = Replies.For(LastUserMessage(body.Value));
             var id = "chatcmpl-" + Interlocked.Increment(ref _nextId);
             var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
             var stream = body.Value.TryGetProperty("stream", out var streamValue) && streamValue.ValueKind == JsonValueKind.True;
             if (!stream)
             {
-                var promptTokens = messages.Sum(m => Tokens(GetString(m, "content")));
                 await WriteJson(context, 200, new
                 {
                     id,
@@ -124,8 +114,7 @@ namespace AiServices
                     choices = new[]
                     {
                         new { index = 0, message = new { role = "assistant", content = reply }, finish_reason = "stop" }
-                    },
-                    usage = new { prompt_tokens = promptTokens, completion_tokens = Tokens(reply), total_tokens = promptTokens + Tokens(reply) }
+                    }
                 });
                 return;
             }
@@ -176,14 +165,7 @@ namespace AiServices
             if (body == null)
                 return;
 
-            var messages = body.Value.TryGetProperty("messages", out var list) && list.ValueKind == JsonValueKind.Array
-                ? list.EnumerateArray().ToList()
-                : new List<JsonElement>();
-            var lastUser = messages.LastOrDefault(m => GetString(m, "role") == "user");
-            var message = lastUser.ValueKind == JsonValueKind.Object ? GetString(lastUser, "content") ?? "" : "";
-            var reply = Replies.For(message);
-            var promptTokens = messages.Sum(m => Tokens(GetString(m, "content")));
-
+            var reply = Replies.For(LastUserMessage(body.Value));
             await WriteJson(context, 200, new
             {
                 id = "chatcmpl-" + Interlocked.Increment(ref _nextId),
@@ -193,8 +175,7 @@ namespace AiServices
                 choices = new[]
                 {
                     new { index = 0, finish_reason = "stop", message = new { role = "assistant", content = reply } }
-                },
-                usage = new { prompt_tokens = promptTokens, completion_tokens = Tokens(reply), total_tokens = promptTokens + Tokens(reply) }
+                }
             });
         }
 
@@ -238,10 +219,7 @@ namespace AiServices
             var contents = body.Value.TryGetProperty("contents", out var list) && list.ValueKind == JsonValueKind.Array
                 ? list.EnumerateArray().ToList()
                 : new List<JsonElement>();
-            var texts = contents.Select(c => (role: GetString(c, "role"), text: PartsText(c))).ToList();
-            var message = texts.LastOrDefault(t => t.role == "user").text ?? "";
-            var reply = Replies.For(message);
-            var promptTokens = texts.Sum(t => Tokens(t.text));
+            var reply = Replies.For(contents.Where(c => GetString(c, "role") == "user").Select(PartsText).LastOrDefault() ?? "");
 
             await WriteJson(context, 200, new
             {
@@ -254,8 +232,7 @@ namespace AiServices
                         index = 0,
                         safetyRatings = new[] { new { category = "HARM_CATEGORY_DANGEROUS_CONTENT", probability = "NEGLIGIBLE" } }
                     }
-                },
-                usageMetadata = new { promptTokenCount = promptTokens, candidatesTokenCount = Tokens(reply), totalTokenCount = promptTokens + Tokens(reply) }
+                }
             });
         }
 
@@ -267,56 +244,26 @@ namespace AiServices
                 return;
             }
 
-            string prompt, size;
-            int n;
             byte[] png;
-            try
+            if (edit)
             {
-                if (edit)
-                {
-                    var form = await context.Request.ReadFormAsync(context.RequestAborted);
-                    prompt = form["prompt"].ToString();
-                    size = form["size"].ToString();
-                    int.TryParse(form["n"].ToString(), out n);
-                    var image = await ReadFile(form.Files["image"]);
-                    var mask = await ReadFile(form.Files["mask"]);
-                    if (image == null || mask == null)
-                    {
-                        await WriteInvalidRequest(context, "Both 'image' and 'mask' files are required.");
-                        return;
-                    }
-
-                    var (width, height) = Images.ParseSize(size);
-                    png = Images.Edit(prompt, image, mask, width, height);
-                }
-                else
-                {
-                    var body = await ReadJson(context);
-                    if (body == null)
-                        return;
-
-                    prompt = GetString(body.Value, "prompt") ?? "";
-                    size = GetString(body.Value, "size");
-                    n = body.Value.TryGetProperty("n", out var count) && count.ValueKind == JsonValueKind.Number ? count.GetInt32() : 1;
-                    var (width, height) = Images.ParseSize(size);
-                    png = Images.Generate(prompt, width, height);
-                }
+                var form = await context.Request.ReadFormAsync(context.RequestAborted);
+                var (width, height) = Images.ParseSize(form["size"].ToString());
+                png = Images.Edit(form["prompt"].ToString(), await ReadFile(form.Files["image"]), await ReadFile(form.Files["mask"]), width, height);
             }
-            catch (Exception exception) when (!(exception is OperationCanceledException))
+            else
             {
-                await WriteInvalidRequest(context, exception.Message);
-                return;
+                var body = await ReadJson(context);
+                if (body == null)
+                    return;
+
+                var (width, height) = Images.ParseSize(GetString(body.Value, "size"));
+                png = Images.Generate(GetString(body.Value, "prompt") ?? "", width, height);
             }
 
-            var baseUrl = Address;
-            var data = new List<object>();
-            for (var i = 0; i < Math.Clamp(n, 1, 10); i++)
-            {
-                var id = "img-" + Interlocked.Increment(ref _nextId);
-                _images[id] = png;
-                data.Add(new { url = $"{baseUrl}/v1/images/files/{id}.png" });
-            }
-
+            var id = "img-" + Interlocked.Increment(ref _nextId);
+            _images[id] = png;
+            var data = new[] { new { url = $"{Address}/v1/images/files/{id}.png" } };
             await WriteJson(context, 200, new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data });
         }
 
@@ -429,10 +376,11 @@ namespace AiServices
             return string.Concat(parts.EnumerateArray().Select(p => GetString(p, "text")));
         }
 
-        /// <summary>A rough token count: about four characters a token.</summary>
-        private static int Tokens(string text)
+        private static string LastUserMessage(JsonElement body)
         {
-            return string.IsNullOrEmpty(text) ? 0 : (text.Length + 3) / 4;
+            return body.TryGetProperty("messages", out var list) && list.ValueKind == JsonValueKind.Array
+                ? list.EnumerateArray().Where(m => GetString(m, "role") == "user").Select(m => GetString(m, "content")).LastOrDefault() ?? ""
+                : "";
         }
     }
 }
