@@ -78,8 +78,7 @@ namespace UnityEditor
     {
         public enum Location
         {
-            PreferencesFolder,
-            ProjectFolder
+            ProjectFolder = 1
         }
 
         public FilePathAttribute(string relativePath, Location location)

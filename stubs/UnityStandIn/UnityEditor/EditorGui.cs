@@ -12,10 +12,9 @@ namespace UnityEditor
 {
     public enum MessageType
     {
-        None,
-        Info,
-        Warning,
-        Error
+        Info = 1,
+        Warning = 2,
+        Error = 3
     }
 
     public static class EditorStyles

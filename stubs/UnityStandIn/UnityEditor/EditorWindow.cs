@@ -111,8 +111,7 @@ namespace UnityEditor
 
     public enum SettingsScope
     {
-        User,
-        Project
+        Project = 1
     }
 
     [AttributeUsage(AttributeTargets.Method)]

@@ -9,11 +9,9 @@ namespace UnityEngine
 {
     public enum LogType
     {
-        Error,
-        Assert,
-        Warning,
-        Log,
-        Exception
+        Error = 0,
+        Log = 3,
+        Exception = 4
     }
 
     public enum RuntimePlatform

@@ -8,10 +8,8 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown = 0,
         KeyDown = 4,
-        Repaint = 7,
-        Layout = 8
+        Repaint = 7
     }
 
     public enum KeyCode
@@ -26,30 +24,24 @@ namespace UnityEngine
     public enum EventModifiers
     {
         None = 0,
-        Shift = 1,
         Control = 2,
-        Alt = 4,
         Command = 8
     }
 
     public enum ScaleMode
     {
-        StretchToFill,
-        ScaleAndCrop,
-        ScaleToFit
+        StretchToFill = 0,
+        ScaleToFit = 2
     }
 
     public enum FontStyle
     {
         Normal,
-        Bold,
-        Italic,
-        BoldAndItalic
+        Bold
     }
 
     public enum TextAnchor
     {
-        UpperLeft,
         MiddleCenter = 4
     }
 

@@ -69,13 +69,9 @@ namespace UnityEngine.Networking
     {
     }
 
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
         public byte[] data { get; protected set; }
-
-        public void Dispose()
-        {
-        }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -86,7 +82,7 @@ namespace UnityEngine.Networking
         }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         private readonly MemoryStream _received = new MemoryStream();
 
@@ -97,10 +93,6 @@ namespace UnityEngine.Networking
         {
             _received.Write(bytes);
             text = Encoding.UTF8.GetString(_received.GetBuffer(), 0, (int)_received.Length);
-        }
-
-        public void Dispose()
-        {
         }
     }
 
@@ -131,8 +123,7 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
-            DataProcessingError
+            ProtocolError
         }
 
         private static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };

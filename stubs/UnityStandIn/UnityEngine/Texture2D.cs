@@ -9,9 +9,7 @@ namespace UnityEngine
 {
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear = 1
     }
 
     public class Texture : Object
