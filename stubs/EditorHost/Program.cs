@@ -19,7 +19,8 @@ namespace EditorHost
             var userIndex = Array.IndexOf(args, "--user");
             var user = userIndex >= 0 && userIndex + 1 < args.Length ? args[userIndex + 1] : Environment.UserName;
             using var editor = new EditorSession(folder, user, Console.Out);
-            Console.WriteLine($"Project {Environment.CurrentDirectory} open, signed in as '{user}'. Type commands, 'quit' to leave.");
+            var account = user == "" ? "signed out" : $"signed in as '{user}'";
+            Console.WriteLine($"Project {Environment.CurrentDirectory} open, {account}. Type commands, 'quit' to leave.");
             string line;
             while ((line = Console.ReadLine()) != null && editor.Run(line) != null)
             {
