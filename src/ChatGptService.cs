@@ -205,6 +205,10 @@ namespace AiToolbox.Editor
 					}
 
 					var fullText = request.downloadHandler.text;
+					// Only whole events, each ending in a blank line, are read; the rest of an event
+					// cut off mid-JSON is waited for.
+					var wholeEvents = fullText.LastIndexOf("\n\n", StringComparison.Ordinal);
+					fullText = fullText.Substring(0, wholeEvents < textLength ? textLength : wholeEvents + 2);
 					var newText = fullText.Substring(textLength);
 
 					while (newText.Contains("data: "))
@@ -246,16 +250,13 @@ namespace AiToolbox.Editor
 						}
 						catch (Exception exception)
 						{
-							// A malformed or partial event ends the stream without calling
-							// failureCallback.
+							// A malformed event ends the stream without calling failureCallback.
 							Debug.Log(string.Format("<b>[ChatGPT]</b> {0}\n1: {1}\n2: {2}\n3: {3}", exception, full, next, newText));
 
 							yield break;
 						}
 					}
 
-					// textLength moves past the whole chunk even when the last event in it was cut
-					// off mid-JSON, so the rest of that event gets parsed on its own later.
 					textLength = fullText.Length;
 				}
 

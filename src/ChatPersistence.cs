@@ -21,6 +21,7 @@ namespace AiToolbox.Editor {
         // that never got an answer is dropped on load.
         if (lastConvo.log.Length != 0 && lastConvo.log.Last().author == "user") {
           ArrayUtility.RemoveAt(ref lastConvo.log, lastConvo.log.Length - 1);
+          conversationList.conversations[^1] = lastConvo;
         }
       }
 
