@@ -202,6 +202,7 @@ namespace UnityEngine.Networking
         private async Task Send()
         {
             string finishedError = null;
+            var errorBody = new MemoryStream();
             try
             {
                 using var message = new HttpRequestMessage(new HttpMethod(method), Redirect(url));
@@ -218,7 +219,6 @@ namespace UnityEngine.Networking
                 var failed = !response.IsSuccessStatusCode;
                 await using var body = await response.Content.ReadAsStreamAsync(_cancel.Token);
                 var buffer = new byte[16384];
-                var errorBody = new MemoryStream();
                 int read;
                 while ((read = await body.ReadAsync(buffer, _cancel.Token)) > 0)
                 {
@@ -226,14 +226,12 @@ namespace UnityEngine.Networking
                     if (failed)
                         errorBody.Write(buffer, 0, read);
                     else
-                        Arrive(buffer[..read]);
+                        lock (_arrived)
+                            _arrived.Enqueue(buffer[..read]);
                 }
 
                 if (failed)
-                {
-                    Arrive(errorBody.ToArray());
                     finishedError = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
-                }
             }
             catch (OperationCanceledException)
             {
@@ -250,15 +248,10 @@ namespace UnityEngine.Networking
 
             lock (_arrived)
             {
+                _arrived.Enqueue(errorBody.ToArray());
                 _finishedError = finishedError;
                 _finished = true;
             }
-        }
-
-        private void Arrive(byte[] bytes)
-        {
-            lock (_arrived)
-                _arrived.Enqueue(bytes);
         }
 
         /// <summary>
