@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -7,8 +8,9 @@ using System.Threading;
 namespace Tests
 {
     /// <summary>
-    /// Answers every request on 127.0.0.1 with one status and body, sent in the chunks given, each
-    /// flushed on its own, so a test can give a client any answer a service might.
+    /// Answers the first request on 127.0.0.1 with one status and body, sent in the chunks given,
+    /// each flushed on its own, so a test can give a client any answer a service might; keeps the
+    /// request's body.
     /// </summary>
     public sealed class StubServer : IDisposable
     {
@@ -22,9 +24,13 @@ namespace Tests
             probe.Stop();
             _listener.Prefixes.Add(Address + "/");
             _listener.Start();
-            _listener.BeginGetContext(result =>
+            // A thread of its own, so that each chunk is sent while the editor loop waits for it.
+            new Thread(() =>
             {
-                var response = _listener.EndGetContext(result).Response;
+                var context = _listener.GetContext();
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    Request = reader.ReadToEnd();
+                var response = context.Response;
                 response.StatusCode = status;
                 response.SendChunked = true;
                 foreach (var chunk in chunks)
@@ -36,10 +42,11 @@ namespace Tests
                 }
 
                 response.Close();
-            }, null);
+            }) { IsBackground = true }.Start();
         }
 
         public string Address { get; }
+        public string Request { get; private set; }
 
         public void Dispose()
         {
