@@ -93,7 +93,7 @@ namespace AiToolbox.Editor
                 GUILayout.ExpandHeight(true));
             EditorGUILayout.EndScrollView();
 
-            _prompt = PromptHistoryPicker.Draw(_prompt, true);
+            _prompt = PromptWindowControls.HistoryButtons(_prompt, true);
 
             // Collapsible advanced options
             var advancedOptionsContent = new GUIContent("Advanced Options", "Override the default script generation settings.");
@@ -118,42 +118,7 @@ namespace AiToolbox.Editor
                     Settings.instance.temperature;
                 _temperature = EditorGUILayout.Slider(new GUIContent("Temperature", temperatureTooltip), _temperature, 0f, 1f);
 
-                // Timeout
-                var timeoutTooltip =
-                    $"The maximum time in seconds to wait for a response from {_chatbot.Name()}. If {_chatbot.Name()} doesn't respond within the timeout, the script generation fails.\nCurrent default timeout (set in the project settings): " +
-                    (Settings.instance.useTimeout
-                        ? $"{Settings.instance.timeout} seconds."
-                        : "unlimited.");
-                var useTimeout = EditorGUILayout.ToggleLeft(new GUIContent("Timeout", timeoutTooltip), _timeout > 0);
-
-                // Turning the timeout back on starts from the project default instead of 0, which
-                // would mean no timeout.
-                if (useTimeout && _timeout == 0)
-                    _timeout = Settings.instance.timeout;
-
-                EditorGUI.indentLevel++;
-                _timeout = useTimeout ? EditorGUILayout.IntSlider("Seconds", _timeout, 1, 180) : 0;
-                EditorGUI.indentLevel--;
-
-                // Save to history
-                const string saveToHistoryTooltip =
-                    "Enable this option to save the generated script to the history. History can be accessed with the button below or in the project settings.";
-                var saveToHistoryContent = new GUIContent("Save to history", saveToHistoryTooltip);
-                _saveToHistory = EditorGUILayout.ToggleLeft(saveToHistoryContent, _saveToHistory);
-                EditorPrefsService.SetSaveToHistory(_saveToHistory);
-
-                EditorGUILayout.EndVertical();
-                EditorGUILayout.BeginHorizontal();
-                GUILayout.FlexibleSpace();
-
-                if (GUILayout.Button("How to write prompts", EditorStyles.miniButton))
-                    Application.OpenURL("https://docs.example/how-to-write-prompts/");
-                if (GUILayout.Button("Settings", EditorStyles.miniButton))
-                    SettingsService.OpenProjectSettings("Project/AI Toolbox");
-                if (GUILayout.Button("History", EditorStyles.miniButton))
-                    PromptHistoryWindow.ShowWindow();
-
-                EditorGUILayout.EndHorizontal();
+                PromptWindowControls.AdvancedOptions(ref _timeout, ref _saveToHistory, _chatbot.Name());
             }
 
             GUI.enabled = apiKeyOk;

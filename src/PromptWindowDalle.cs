@@ -127,7 +127,7 @@ namespace AiToolbox.Editor
 
             EditorGUILayout.EndScrollView();
 
-            _prompt = PromptHistoryPicker.Draw(_prompt, !_isGenerating);
+            _prompt = PromptWindowControls.HistoryButtons(_prompt, !_isGenerating);
 
             // Remove free vertical space after the prompt and history buttons
             EditorGUILayout.Space(-22);
@@ -193,43 +193,7 @@ namespace AiToolbox.Editor
             {
                 EditorGUILayout.BeginVertical(EditorStyles.helpBox);
 
-                // Timeout
-                var timeoutTooltip =
-                    "The maximum time in seconds to wait for a response from ChatGPT. If ChatGPT doesn't respond within the timeout, the script generation fails.\nCurrent default timeout (set in the project settings): " +
-                    (ScriptableSingleton<Settings>.instance.useTimeout
-                        ? $"{ScriptableSingleton<Settings>.instance.timeout} seconds."
-                        : "unlimited.");
-                var useTimeout = EditorGUILayout.ToggleLeft(new GUIContent("Timeout", timeoutTooltip), _timeout > 0);
-
-                // Turning the timeout back on starts from the project default instead of 0, which
-                // would mean no timeout.
-                if (useTimeout && _timeout == 0)
-                    _timeout = ScriptableSingleton<Settings>.instance.timeout;
-
-                EditorGUI.indentLevel++;
-                _timeout = useTimeout ? EditorGUILayout.IntSlider("Seconds", _timeout, 1, 180) : 0;
-                EditorGUI.indentLevel--;
-
-                // Save to history
-                const string saveToHistoryTooltip =
-                    "Enable this option to save the generated script to the history. History can be accessed with the button below or in the project settings.";
-                var saveToHistoryContent = new GUIContent("Save to history", saveToHistoryTooltip);
-                _saveToHistory = EditorGUILayout.ToggleLeft(saveToHistoryContent, _saveToHistory);
-                EditorPrefsService.SetSaveToHistory(_saveToHistory);
-
-
-                EditorGUILayout.EndVertical();
-                EditorGUILayout.BeginHorizontal();
-                GUILayout.FlexibleSpace();
-
-                if (GUILayout.Button("How to write prompts", EditorStyles.miniButton))
-                    Application.OpenURL("https://docs.example/how-to-write-prompts/");
-                if (GUILayout.Button("Settings", EditorStyles.miniButton))
-                    SettingsService.OpenProjectSettings("Project/AI Toolbox");
-                if (GUILayout.Button("History", EditorStyles.miniButton))
-                    PromptHistoryWindow.ShowWindow();
-
-                EditorGUILayout.EndHorizontal();
+                PromptWindowControls.AdvancedOptions(ref _timeout, ref _saveToHistory, "ChatGPT");
             }
 
             // Same one-time resize when the advanced options foldout opens or closes.

@@ -4,15 +4,16 @@ using UnityEngine;
 namespace AiToolbox.Editor
 {
     /// <summary>
-    /// The buttons of the prompt windows that step their prompt through the prompt history.
+    /// The controls that the prompt windows share.
     /// </summary>
-    internal static class PromptHistoryPicker
+    internal static class PromptWindowControls
     {
         /// <summary>
-        /// Returns the prompt, replaced by another from the history when a button was clicked;
-        /// GUI.enabled is left at enabled.
+        /// The buttons that step the prompt through the prompt history. Returns the prompt,
+        /// replaced by another from the history when a button was clicked; GUI.enabled is left at
+        /// enabled.
         /// </summary>
-        internal static string Draw(string prompt, bool enabled)
+        internal static string HistoryButtons(string prompt, bool enabled)
         {
             EditorGUILayout.BeginHorizontal();
             GUILayout.FlexibleSpace();
@@ -69,6 +70,50 @@ namespace AiToolbox.Editor
             EditorGUILayout.EndHorizontal();
 
             return prompt;
+        }
+
+        /// <summary>
+        /// The timeout and save-to-history options, which end the advanced options box, then the
+        /// links to the prompt guide, the settings and the history. The timeout is 0 when off.
+        /// </summary>
+        internal static void AdvancedOptions(ref int timeout, ref bool saveToHistory, string service)
+        {
+            // Timeout
+            var timeoutTooltip =
+                $"The maximum time in seconds to wait for a response from {service}. If {service} doesn't respond within the timeout, the script generation fails.\nCurrent default timeout (set in the project settings): " +
+                (Settings.instance.useTimeout
+                    ? $"{Settings.instance.timeout} seconds."
+                    : "unlimited.");
+            var useTimeout = EditorGUILayout.ToggleLeft(new GUIContent("Timeout", timeoutTooltip), timeout > 0);
+
+            // Turning the timeout back on starts from the project default instead of 0, which
+            // would mean no timeout.
+            if (useTimeout && timeout == 0)
+                timeout = Settings.instance.timeout;
+
+            EditorGUI.indentLevel++;
+            timeout = useTimeout ? EditorGUILayout.IntSlider("Seconds", timeout, 1, 180) : 0;
+            EditorGUI.indentLevel--;
+
+            // Save to history
+            const string saveToHistoryTooltip =
+                "Enable this option to save the generated script to the history. History can be accessed with the button below or in the project settings.";
+            var saveToHistoryContent = new GUIContent("Save to history", saveToHistoryTooltip);
+            saveToHistory = EditorGUILayout.ToggleLeft(saveToHistoryContent, saveToHistory);
+            EditorPrefsService.SetSaveToHistory(saveToHistory);
+
+            EditorGUILayout.EndVertical();
+            EditorGUILayout.BeginHorizontal();
+            GUILayout.FlexibleSpace();
+
+            if (GUILayout.Button("How to write prompts", EditorStyles.miniButton))
+                Application.OpenURL("https://docs.example/how-to-write-prompts/");
+            if (GUILayout.Button("Settings", EditorStyles.miniButton))
+                SettingsService.OpenProjectSettings("Project/AI Toolbox");
+            if (GUILayout.Button("History", EditorStyles.miniButton))
+                PromptHistoryWindow.ShowWindow();
+
+            EditorGUILayout.EndHorizontal();
         }
     }
 }
