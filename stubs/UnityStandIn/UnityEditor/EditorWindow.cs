@@ -141,9 +141,8 @@ namespace UnityEditor
     {
         public static EditorWindow OpenProjectSettings(string settingsPath = null)
         {
-            EditorState.Print($"[Project Settings] {settingsPath}");
             var window = EditorWindow.GetWindow<SettingsWindow>(false, "Project Settings");
-            window.Select(settingsPath);
+            EditorState.Print($"[Project Settings] {window.Select(settingsPath)}");
             return window;
         }
     }
@@ -156,7 +155,7 @@ namespace UnityEditor
         private List<SettingsProvider> _providers;
         private SettingsProvider _selected;
 
-        internal void Select(string settingsPath)
+        internal string Select(string settingsPath)
         {
             _providers ??= AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == typeof(SettingsProvider).Assembly.GetName().Name))
@@ -166,6 +165,7 @@ namespace UnityEditor
                 .Select(m => (SettingsProvider)m.Invoke(null, null))
                 .ToList();
             _selected = _providers.FirstOrDefault(p => p.settingsPath == settingsPath) ?? _providers.FirstOrDefault();
+            return _selected?.settingsPath;
         }
 
         private void OnGUI()
