@@ -64,10 +64,8 @@ namespace EditorHost
                     EditorState.Quit();
                     return null;
                 case "menus":
-                    foreach (var (path, _, validate) in MenuItems().Where(m => !m.path.StartsWith("CONTEXT/")))
+                    foreach (var (path, _, validate) in MenuItems().OrderBy(m => m.path.StartsWith("CONTEXT/")))
                         Print(validate == null || (bool)validate.Invoke(null, null) ? path : path + " (disabled)");
-                    foreach (var (path, _, _) in MenuItems().Where(m => m.path.StartsWith("CONTEXT/")))
-                        Print(path);
                     break;
                 case "menu":
                     RunMenu(rest, null);
