@@ -1,5 +1,5 @@
 // Stands in for the Unity editor program: `dotnet run --project stubs/EditorHost -- <project folder>
-// [--user NAME]`, then one command a line from standard input (see EditorHost.cs).
+// [--user NAME]`, then one command a line from standard input (see EditorSession.cs).
 using System;
 using System.Linq;
 

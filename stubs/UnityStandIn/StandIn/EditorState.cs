@@ -151,12 +151,23 @@ namespace UnityStandIn
         {
             var input = new Input { Action = action, Target = control, Value = value };
             Recorder.Pass(window, input, null);
+            Repaint(window);
             return input.Answered;
         }
 
         public static void Key(EditorWindow window, KeyCode key, EventModifiers modifiers)
         {
             Recorder.Pass(window, null, new Event { type = EventType.KeyDown, keyCode = key, modifiers = modifiers });
+            Repaint(window);
+        }
+
+        /// <summary>
+        /// Unity repaints a window after each input event: one more plain pass while it is open.
+        /// </summary>
+        private static void Repaint(EditorWindow window)
+        {
+            if (OpenWindows.Contains(window))
+                Recorder.Pass(window, null, null);
         }
 
         public static void Select(string assetPath)
