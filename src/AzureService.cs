@@ -81,11 +81,12 @@ namespace AiToolbox.Editor
 
 			SetMaxTokens(ref requestJson);
 
-			var request = GetWebRequest(requestJson, timeout, failureCallback);
+			// failureCallback is called below, once, and not inside GetWebRequest too.
+			var request = GetWebRequest(requestJson, timeout, null);
 
 			if (request == null)
 			{
-				failureCallback();
+				failureCallback?.Invoke();
 				return;
 			}
 
@@ -95,23 +96,22 @@ namespace AiToolbox.Editor
 			var timeoutInternal = timeout > 0 ? timeout - 0.1f : 30f;
 			var startTime = Time.realtimeSinceStartup;
 
-			// _checkTimeout is a single static field. A second QuickQuery overwrites it, so the
-			// first query's timer can no longer be unsubscribed through it.
-			_checkTimeout = () =>
+			EditorApplication.CallbackFunction checkTimeout = null;
+			checkTimeout = () =>
 			{
 				if (Time.realtimeSinceStartup - startTime > timeoutInternal)
 				{
 					request.Abort();
-					EditorApplication.update -= _checkTimeout;
+					EditorApplication.update -= checkTimeout;
 				}
 			};
-			EditorApplication.update += _checkTimeout;
+			EditorApplication.update += checkTimeout;
 
 			// An aborted request completes with an error set, so a timeout reaches failureCallback
 			// through this handler.
 			webRequest.completed += _ =>
 			{
-				EditorApplication.update -= _checkTimeout;
+				EditorApplication.update -= checkTimeout;
 
 				if (!string.IsNullOrEmpty(request.error))
 				{
@@ -122,9 +122,8 @@ namespace AiToolbox.Editor
 
 				var response = JsonUtility.FromJson<Response>(request.downloadHandler.text);
 
-				// JsonUtility leaves choices null when the body has no "choices" array, and then
-				// this check throws instead of failing.
-				if (response.choices.Length == 0)
+				// JsonUtility leaves choices null when the body has no "choices" array.
+				if (response.choices == null || response.choices.Length == 0)
 				{
 					failureCallback?.Invoke();
 
@@ -136,8 +135,6 @@ namespace AiToolbox.Editor
 				completeCallback?.Invoke(text);
 			};
 		}
-
-		static EditorApplication.CallbackFunction _checkTimeout;
 
 		/// <summary>
 		/// Each editor frame advances the stream by one step. A finished enumerator unsubscribes
@@ -177,7 +174,7 @@ namespace AiToolbox.Editor
 
 			SetMaxTokens(ref requestJson);
 
-			var request = GetWebRequest(requestJson, timeout, failureCallback);
+			using var request = GetWebRequest(requestJson, timeout, failureCallback);
 
 			if (request == null) yield break;
 
@@ -195,9 +192,9 @@ namespace AiToolbox.Editor
 				// same frame the request finished is still parsed before leaving.
 				extraPass = webRequest.isDone;
 
-				// Azure returns one whole JSON body, so the full buffer is parsed again each time
-				// it grows and textLength records how much has been handled.
-				if (request.downloadHandler.text.Length > textLength)
+				// Azure returns one whole JSON body, so the buffer is parsed once the request is
+				// done and textLength records how much has been handled.
+				if (webRequest.isDone && request.downloadHandler.text.Length > textLength)
 				{
 					if (!string.IsNullOrEmpty(request.error))
 					{
@@ -255,9 +252,9 @@ namespace AiToolbox.Editor
 				yield break;
 			}
 
-			// An empty reply never calls completeCallback, so callers may get neither completion
-			// nor failure.
+			// An empty reply is a failure.
 			if (!string.IsNullOrEmpty(completeText)) completeCallback(completeText);
+			else failureCallback();
 
 			request.Dispose();
 		}
@@ -294,10 +291,13 @@ namespace AiToolbox.Editor
 
 			var cloudUser = CloudProjectSettings.userName;
 
-			// This throws instead of calling failureCallback. A stream coroutine sees it as an
-			// exception from MoveNext.
+			// This calls failureCallback and throws. A stream coroutine sees it as an exception from
+			// MoveNext.
 			if (string.IsNullOrEmpty(cloudUser))
+			{
+				failureCallback?.Invoke();
 				throw new Exception($"[{Chatbot.Azure.Name()}] You must be signed in to Unity to use this feature.");
+			}
 
 			// The stored key is bound to the Unity account name, so signing in under another
 			// account yields a header value that SetRequestHeader rejects.
@@ -325,8 +325,6 @@ namespace AiToolbox.Editor
 				else
 					Debug.LogError($"<b>[{Chatbot.Azure.Name()}]</b> {exception.Message}");
 
-				// QuickQuery calls failureCallback again when this returns null, so the callback
-				// runs twice there.
 				failureCallback?.Invoke();
 
 				return null;

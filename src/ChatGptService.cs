@@ -86,11 +86,12 @@ namespace AiToolbox.Editor
 
 			SetMaxTokens(ref requestJson);
 
-			var request = GetWebRequest(requestJson, timeout, failureCallback);
+			// failureCallback is called below, once, and not inside GetWebRequest too.
+			var request = GetWebRequest(requestJson, timeout, null);
 
 			if (request == null)
 			{
-				failureCallback();
+				failureCallback?.Invoke();
 				return;
 			}
 
@@ -98,19 +99,20 @@ namespace AiToolbox.Editor
 			var timeoutInternal = timeout > 0 ? timeout - 0.1f : 30f;
 			var startTime = Time.realtimeSinceStartup;
 
-			_checkTimeout = () =>
+			EditorApplication.CallbackFunction checkTimeout = null;
+			checkTimeout = () =>
 			{
 				if (Time.realtimeSinceStartup - startTime > timeoutInternal)
 				{
 					request.Abort();
-					EditorApplication.update -= _checkTimeout;
+					EditorApplication.update -= checkTimeout;
 				}
 			};
-			EditorApplication.update += _checkTimeout;
+			EditorApplication.update += checkTimeout;
 
 			webRequest.completed += _ =>
 			{
-				EditorApplication.update -= _checkTimeout;
+				EditorApplication.update -= checkTimeout;
 
 				if (!string.IsNullOrEmpty(request.error))
 				{
@@ -121,9 +123,7 @@ namespace AiToolbox.Editor
 
 				var response = JsonUtility.FromJson<Response>(request.downloadHandler.text);
 
-				// A body without "choices" leaves the array null, and then this check throws
-				// instead of reporting failure.
-				if (response.choices.Length == 0)
+				if (response.choices == null || response.choices.Length == 0)
 				{
 					failureCallback?.Invoke();
 
@@ -135,8 +135,6 @@ namespace AiToolbox.Editor
 				completeCallback?.Invoke(text);
 			};
 		}
-
-		static EditorApplication.CallbackFunction _checkTimeout;
 
 		private static void Update()
 		{
@@ -176,7 +174,7 @@ namespace AiToolbox.Editor
 
 			SetMaxTokens(ref requestJson);
 
-			var request = GetWebRequest(requestJson, timeout, failureCallback);
+			using var request = GetWebRequest(requestJson, timeout, failureCallback);
 
 			if (request == null) yield break;
 
@@ -250,9 +248,10 @@ namespace AiToolbox.Editor
 						}
 						catch (Exception exception)
 						{
-							// A malformed event ends the stream without calling failureCallback.
+							// A malformed event ends the stream as a failure.
 							Debug.Log(string.Format("<b>[ChatGPT]</b> {0}\n1: {1}\n2: {2}\n3: {3}", exception, full, next, newText));
 
+							failureCallback();
 							yield break;
 						}
 					}
@@ -272,6 +271,7 @@ namespace AiToolbox.Editor
 			}
 
 			if (!string.IsNullOrEmpty(completeText)) completeCallback(completeText);
+			else failureCallback();
 
 			request.Dispose();
 		}
@@ -318,7 +318,10 @@ namespace AiToolbox.Editor
 			var cloudUser = CloudProjectSettings.userName;
 
 			if (string.IsNullOrEmpty(cloudUser))
+			{
+				failureCallback?.Invoke();
 				throw new Exception("[ChatGPT] You must be signed in to Unity to use this feature.");
+			}
 
 			// The OpenAI server uses the direct key, and every other endpoint uses the proxy key.
 			var apiKey = Cipher.Reveal(Settings.IsOpenAiServer ? settings.openAiApiKey : settings.openAiProxyApiKey, cloudUser);

@@ -26,12 +26,13 @@ namespace AiToolbox.Editor {
         /// the current request.
         /// </summary>
         public static Action Request(string prompt, int n, Vector2Int size, Texture2D image, Texture2D mask, int timeout, Action<Texture2D> completeCallback, Action failureCallback, Action responseCallback) {
-            // Abort only unhooks the update handler and clears the enumerator, so it acts on
-            // whichever request is current when it is invoked, not necessarily the one it was
-            // returned for.
+            // Abort unhooks the update handler and disposes the enumerator, with its web request,
+            // so it acts on whichever request is current when it is invoked, not necessarily the
+            // one it was returned for.
             Action abort = delegate {
                 if (_enumerator != null) {
                     EditorApplication.update -= Update;
+                    (_enumerator as IDisposable)?.Dispose();
                     _enumerator = null;
                 }
             };
@@ -39,6 +40,7 @@ namespace AiToolbox.Editor {
             // Unhook any running request first so two enumerators never share the update loop.
             if (_enumerator != null) {
                 EditorApplication.update -= Update;
+                (_enumerator as IDisposable)?.Dispose();
                 _enumerator = null;
             }
             
@@ -124,8 +126,8 @@ namespace AiToolbox.Editor {
         }
 
         /// <summary>
-        /// Builds the request; may throw when no Unity account is signed in, and returns null after
-        /// calling failureCallback when the auth header is rejected.
+        /// Builds the request; calls failureCallback and throws when no Unity account is signed in,
+        /// and returns null after calling failureCallback when the auth header is rejected.
         /// </summary>
         private static UnityWebRequest GetWebRequest(ImageRequest imageRequest, Texture2D image, Texture2D mask, int timeout, Action failureCallback) {
             var form = new WWWForm();
@@ -165,6 +167,7 @@ namespace AiToolbox.Editor {
                 UnityEditor.CloudProjectSettings.userName;
             if (string.IsNullOrEmpty(userName))
             {
+                failureCallback?.Invoke();
                 throw new Exception("<b>[DALL·E]</b> You must be signed in to Unity to use this feature.");
             }
 

@@ -7,14 +7,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 namespace AiToolbox.Editor {
-    /// <summary>
-    /// Static state holds one timeout handler and one streaming handler, so starting a new request
-    /// overwrites the handlers of one still running.
-    /// </summary>
     internal static class Gemini {
-        private static EditorApplication.CallbackFunction _checkTimeout;
-        private static EditorApplication.CallbackFunction _updateResponse;
-
         /// <summary>
         /// Maps each message to the service's roles: any author other than "user" is sent as
         /// "model".
@@ -54,19 +47,21 @@ namespace AiToolbox.Editor {
             // e.g. 20 becomes 19.9, so this check fires just before the request's own timeout.
             var timeoutInternal = timeout > 0 ? timeout - 0.1f : 30;
             var startTime = Time.realtimeSinceStartup;
-            _checkTimeout = () => CheckTimeout(startTime, timeoutInternal, webRequest);
-            EditorApplication.update += _checkTimeout;
+            EditorApplication.CallbackFunction checkTimeout = null;
+            checkTimeout = () => CheckTimeout(startTime, timeoutInternal, webRequest, checkTimeout);
+            EditorApplication.update += checkTimeout;
             
             // Stops the timeout check once the request finishes, whether it succeeded or not.
             operation.completed += _ => {
-                EditorApplication.update -= _checkTimeout;
+                EditorApplication.update -= checkTimeout;
             };
             
+            EditorApplication.CallbackFunction updateResponse = null;
             // If updateCallback is provided, proceed with streaming
             if (updateCallback != null) {
                 var previousResponseText = string.Empty;
 
-                _updateResponse = delegate {
+                updateResponse = delegate {
                     var currentResponseText = webRequest.downloadHandler.text;
                     // Re-parses only when more text has arrived, not on every editor tick.
                     if (currentResponseText != previousResponseText) {
@@ -77,18 +72,18 @@ namespace AiToolbox.Editor {
                         updateCallback?.Invoke(currentResponse);
                     }
                 };
-                EditorApplication.update += _updateResponse;
-
-                operation.completed += _ => {
-                    CompleteResponse(webRequest, failureCallback, completeCallback);
-                    EditorApplication.update -= _updateResponse;
-                };
+                EditorApplication.update += updateResponse;
             }
+
+            operation.completed += _ => {
+                CompleteResponse(webRequest, failureCallback, completeCallback);
+                EditorApplication.update -= updateResponse;
+            };
 
             return () => {
                 // On Abort
-                EditorApplication.update -= _checkTimeout;
-                EditorApplication.update -= _updateResponse;
+                EditorApplication.update -= checkTimeout;
+                EditorApplication.update -= updateResponse;
                 webRequest.Abort();
             };
         }
@@ -97,11 +92,11 @@ namespace AiToolbox.Editor {
         /// Aborts once the real-time limit passes and unhooks itself so the error is logged only
         /// once.
         /// </summary>
-        private static void CheckTimeout(float startTime, float timeoutInternal, UnityWebRequest request) {
+        private static void CheckTimeout(float startTime, float timeoutInternal, UnityWebRequest request, EditorApplication.CallbackFunction checkTimeout) {
             if (Time.realtimeSinceStartup - startTime > timeoutInternal) {
                 request.Abort();
                 Debug.LogError($"<b>[{Chatbot.Gemini.Name()}]</b> Request timed out after {timeoutInternal} seconds.");
-                EditorApplication.update -= _checkTimeout;
+                EditorApplication.update -= checkTimeout;
             }
         }
         
@@ -122,7 +117,8 @@ namespace AiToolbox.Editor {
             }
             catch (Exception)
             {
-                Debug.LogError($"<b>[{Chatbot.Gemini.Name()}]</b>: Failed to parse response.\n<i>{request.downloadHandler.text}</i>");
+                // A body still arriving is not whole JSON yet; only a finished one is an error.
+                if (request.isDone) Debug.LogError($"<b>[{Chatbot.Gemini.Name()}]</b>: Failed to parse response.\n<i>{request.downloadHandler.text}</i>");
                 return null;
             }
 

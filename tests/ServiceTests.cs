@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AiToolbox.Editor;
+using UnityEditor;
 using UnityStandIn;
 using Xunit;
 
@@ -47,6 +48,33 @@ namespace Tests
             StreamFromChatGpt(project, server);
 
             Assert.Equal("Hel", _completed);
+        }
+
+        [Fact]
+        public void ChatGpt_stream_with_a_malformed_event_fails()
+        {
+            using var project = new Project();
+            using var server = new StubServer(200, Event("Hel") + "data: {\"choices\":\n\n", "data: [DONE]\n\n");
+
+            StreamFromChatGpt(project, server);
+
+            Assert.True(_failed);
+            Assert.Null(_completed);
+        }
+
+        [Fact]
+        public void Overlapping_ChatGpt_quick_queries_both_complete_and_leave_no_timeout_check()
+        {
+            using var project = new Project();
+            project.SetKeys();
+            var completed = new List<string>();
+
+            ChatGptService.QuickQuery("one", 0, 10, Settings.ChatGptModel.Gpt35Turbo, completed.Add, () => _failed = true);
+            ChatGptService.QuickQuery("two", 0, 10, Settings.ChatGptModel.Gpt35Turbo, completed.Add, () => _failed = true);
+            project.Run("wait");
+
+            Assert.Equal(2, completed.Count);
+            Assert.Null(EditorApplication.update);
         }
 
         [Fact]
@@ -130,6 +158,36 @@ namespace Tests
 
             Assert.True(_failed);
             Assert.Contains(message, Dialogs.Text(title));
+        }
+
+        [Fact]
+        public void An_Azure_body_arriving_in_several_chunks_is_read_whole()
+        {
+            using var project = new Project();
+            using var server = new StubServer(200, "{\"choices\":[{\"message\":", "{\"content\":\"Hello\"}}]}");
+            project.SetKeys();
+            Settings.instance.azureEndpoint = server.Address;
+
+            AzureService.StreamQuery("hi", 0, 10, _updates.Add, text => _completed = text, () => _failed = true);
+            project.Run("wait");
+
+            Assert.Equal("Hello", _completed);
+            Assert.False(_failed);
+        }
+
+        [Fact]
+        public void Overlapping_Gemini_requests_complete_with_or_without_updates_and_unhook()
+        {
+            using var project = new Project();
+            project.SetKeys();
+            var completed = new List<string>();
+
+            Gemini.SendRequest("one", 0, 10, GeminiModel.Gemini10Pro, null, completed.Add, () => _failed = true);
+            Gemini.SendRequest("two", 0, 10, GeminiModel.Gemini10Pro, _updates.Add, completed.Add, () => _failed = true);
+            project.Run("wait");
+
+            Assert.Equal(2, completed.Count);
+            Assert.Null(EditorApplication.update);
         }
 
         [Theory]

@@ -33,15 +33,22 @@ namespace Tests
                 var response = context.Response;
                 response.StatusCode = status;
                 response.SendChunked = true;
-                foreach (var chunk in chunks)
+                try
                 {
-                    var bytes = Encoding.UTF8.GetBytes(chunk);
-                    response.OutputStream.Write(bytes);
-                    response.OutputStream.Flush();
-                    Thread.Sleep(30);
-                }
+                    foreach (var chunk in chunks)
+                    {
+                        var bytes = Encoding.UTF8.GetBytes(chunk);
+                        response.OutputStream.Write(bytes);
+                        response.OutputStream.Flush();
+                        Thread.Sleep(30);
+                    }
 
-                response.Close();
+                    response.Close();
+                }
+                catch (HttpListenerException)
+                {
+                    // The client stopped the request, as it does once it has failed.
+                }
             }) { IsBackground = true }.Start();
         }
 
