@@ -62,8 +62,8 @@ namespace AiToolbox.Editor
             Action createOrOverwrite = () =>
             {
                 Application.logMessageReceived += onLogMessageReceived;
-                // The forwarder stays subscribed until the next assembly reload, so every error
-                // logged before then also reaches onError.
+                // For a script the forwarder stays subscribed until the next assembly reload, so
+                // every error logged before then also reaches onError.
                 AssemblyReloadEvents.afterAssemblyReload += () =>
                 {
                     Application.logMessageReceived -= onLogMessageReceived;
@@ -80,6 +80,13 @@ namespace AiToolbox.Editor
                 else
                 {
                     onError($"Exporting file to <b>{path}</b> failed.");
+                }
+
+                // Only a written script brings an assembly reload, so for anything else the
+                // forwarder is removed once the write is done.
+                if (method == null || !path.EndsWith(".cs"))
+                {
+                    Application.logMessageReceived -= onLogMessageReceived;
                 }
             };
 

@@ -15,9 +15,8 @@ namespace AiToolbox.Editor
         public static bool FixCode(ref string code, AssetType type)
         {
             var codeStart = code.IndexOf("```", StringComparison.Ordinal);
-            // Searches past the opening fence. When there is no opening fence, this result is
-            // ignored.
-            var codeEnd = code.IndexOf("```", codeStart + 3, StringComparison.Ordinal);
+            // Searches past the opening fence, only when there is one.
+            var codeEnd = codeStart == -1 ? -1 : code.IndexOf("```", codeStart + 3, StringComparison.Ordinal);
             if (codeStart != -1 &&
                 codeEnd != -1)
             {

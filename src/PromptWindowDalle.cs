@@ -90,10 +90,9 @@ namespace AiToolbox.Editor
 
                 if (_tileable)
                 {
-                    // Seam margin in pixels is seam size times image width, e.g. 0.1 * 512 = 51.
-                    // It is applied to the preview rect to outline the inner area that is kept
-                    // outside the seams.
-                    int margin = Mathf.RoundToInt(_seamSize * _resolution.x);
+                    // Seam margin is seam size times the preview's width, e.g. 0.1 * 390 = 39.
+                    // It outlines the inner area of the preview that is kept outside the seams.
+                    int margin = Mathf.RoundToInt(_seamSize * r.width);
                     var center = new Rect(r.x + margin, r.y + margin, r.width - margin * 2, r.height - margin * 2);
                     // Inverted average colour at 25% alpha keeps the overlay visible against the
                     // image.

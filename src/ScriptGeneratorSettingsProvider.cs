@@ -251,7 +251,7 @@ namespace AiToolbox.Editor
                     // Button to test the connection
                     EditorGUILayout.BeginHorizontal();
                     EditorGUILayout.LabelField("", GUILayout.Width(EditorGUIUtility.labelWidth - 2));
-                    GUI.enabled = !string.IsNullOrEmpty(apiKey) && !string.IsNullOrEmpty(apiEndpoint);
+                    GUI.enabled = !string.IsNullOrEmpty(Settings.IsPawanKrdServer ? proxyApiKey : apiKey) && !string.IsNullOrEmpty(apiEndpoint);
                         if (_openaiTestQuery.inProgress)
                         {
                             if (GUILayout.Button("Cancel Test", _richButtonStyle))
@@ -586,7 +586,7 @@ namespace AiToolbox.Editor
             path = EditorGUILayout.TextField(new GUIContent("Output Path", "The path where the generated script will be saved. The path must start with 'Assets/'."), path);
             if (path.EndsWith("/"))
                 path = path.Substring(0, path.Length - 1);
-            if (!path.StartsWith("Assets/"))
+            if (!path.StartsWith("Assets/") && path != "Assets")
                 path = "Assets/" + path;
             
             // Toggles for the inspector button, auto-accepting and warnings, with tooltips
@@ -684,7 +684,7 @@ namespace AiToolbox.Editor
             bool check = true;
             string realVersion = "N/A";
             
-#if UNITY_2022_OR_NEWER
+#if UNITY_2022_1_OR_NEWER
             check &= Application.unityVersion.Contains("2022");
             realVersion = "Unity 2022 or prior";
 #elif UNITY_2021_2_OR_NEWER

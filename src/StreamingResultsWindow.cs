@@ -81,11 +81,11 @@ namespace AiToolbox.Editor
         {
             Close();
             
-            // A target file together with a GameObject means the component goes onto the prefab
-            // asset at that file's path.
+            // A target file other than a script or shader together with a GameObject means the
+            // component goes onto the prefab asset at that file's path.
             if (_targetGameObject)
             {
-                if (_targetFile)
+                if (_targetFile && !TargetIsExistingCodeFile)
                 {
                     AddScriptToPrefab();
                 }
@@ -769,8 +769,6 @@ namespace AiToolbox.Editor
                 _completedWithNoCode = true;
                 
                 _codeStyle.wordWrap = true;
-                // The original is cleared so that Reject deletes the file instead of rewriting it.
-                _codeBeforeEdit = "";
                 _footer = $"<b>{ChatbotName} did not generate valid code.</b> Please try again with a different prompt or temperature.";
                 
                 Repaint();

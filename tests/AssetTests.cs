@@ -54,6 +54,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Create_of_a_shader_stops_forwarding_errors_once_written()
+        {
+            using var project = new Project();
+            string error = null;
+
+            AssetService.Create("Shader \"Generated/A\" { }", "Assets/A.shader", e => error = e);
+            Debug.LogError("unrelated");
+
+            Assert.True(File.Exists("Assets/A.shader"));
+            Assert.Null(error);
+        }
+
+        [Fact]
         public void Delete_asks_first_while_the_warning_is_on()
         {
             using var project = new Project();

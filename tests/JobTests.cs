@@ -24,6 +24,8 @@ namespace Tests
             Assert.DoesNotContain("sk-secret", saved);
             Assert.Equal("sk-secret", Cipher.Reveal(Settings.instance.openAiApiKey, "tester"));
             Assert.Equal("Assets/Scripts/AI", Settings.instance.path);
+            project.Run("type Output Path Assets/");
+            Assert.Equal("Assets", Settings.instance.path);
         }
 
         [Theory]

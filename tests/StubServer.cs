@@ -27,14 +27,14 @@ namespace Tests
             // A thread of its own, so that each chunk is sent while the editor loop waits for it.
             new Thread(() =>
             {
-                var context = _listener.GetContext();
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    Request = reader.ReadToEnd();
-                var response = context.Response;
-                response.StatusCode = status;
-                response.SendChunked = true;
                 try
                 {
+                    var context = _listener.GetContext();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        Request = reader.ReadToEnd();
+                    var response = context.Response;
+                    response.StatusCode = status;
+                    response.SendChunked = true;
                     foreach (var chunk in chunks)
                     {
                         var bytes = Encoding.UTF8.GetBytes(chunk);
@@ -47,7 +47,7 @@ namespace Tests
                 }
                 catch (HttpListenerException)
                 {
-                    // The client stopped the request, as it does once it has failed.
+                    // The client stopped the request, as it does once it has failed, or none came.
                 }
             }) { IsBackground = true }.Start();
         }

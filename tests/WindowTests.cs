@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using AiToolbox.Editor;
@@ -100,6 +101,40 @@ namespace Tests
             Assert.Equal(firstRole, first.GetProperty("role").GetString());
             Assert.Equal(firstText, chatbot == 2 ? first.GetProperty("parts")[0].GetProperty("text").GetString() : first.GetProperty("content").GetString());
             Assert.Contains("Hi", project.Run("show"));
+        }
+
+        [Fact]
+        public void Generate_Component_attaches_the_script_that_a_fix_made_to_compile()
+        {
+            using var project = new Project();
+            project.SetKeys();
+            project.Run("object Cube", "inspect", "click Generate Component");
+            project.Run($"type {project.Control("text")} ```\\npublic class Spinner : UnityEngine.MonoBehaviour\\n{{\\n    void Start() {{ Missing(); }}\\n}}\\n```\\nkeep it",
+                "click Generate", "wait", "click Accept", "wait");
+
+            project.Run("click Ask OpenAI ChatGPT to Fix It", "wait", "click Accept", "click Overwrite", "wait");
+            Assert.Contains("component Spinner", project.Run("inspect"));
+        }
+
+        [Fact]
+        public void Cancelling_a_fix_without_code_restores_the_edited_script()
+        {
+            using var project = new Project();
+            const string original = "using UnityEngine;\n\npublic class Mover : MonoBehaviour\n{\n}";
+            Directory.CreateDirectory(Path.Combine(project.Folder, "Assets/Scripts"));
+            File.WriteAllText(Path.Combine(project.Folder, "Assets/Scripts/Mover.cs"), original);
+            Settings.instance.openAiProxyApiKey = Cipher.Hide("pk-x", "tester");
+            project.Run("wait", "select Assets/Scripts/Mover.cs", "menu Assets/Edit with ChatGPT");
+            using (var edit = new StubServer(200, "data: {\"choices\":[{\"delta\":{\"content\":\"public class Mover { int x = y; }\"}}]}\n\ndata: [DONE]\n\n"))
+            {
+                Settings.instance.openAiEndpoint = edit.Address;
+                project.Run($"type {project.Control("text")} break it", "click Generate", "wait", "click Accept", "click Overwrite", "wait");
+            }
+
+            using var fix = new StubServer(200, "data: {\"choices\":[{\"delta\":{\"content\":\"Sorry.\"}}]}\n\ndata: [DONE]\n\n");
+            Settings.instance.openAiEndpoint = fix.Address;
+            project.Run("click Ask OpenAI ChatGPT to Fix It", "wait", "click Cancel", "click Overwrite", "wait");
+            Assert.Equal(original, File.ReadAllText(Path.Combine(project.Folder, "Assets/Scripts/Mover.cs")));
         }
 
         [Fact]
