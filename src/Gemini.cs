@@ -122,7 +122,7 @@ namespace AiToolbox.Editor {
                 return null;
             }
 
-            if (response.candidates.Length == 0) {
+            if (response.candidates == null || response.candidates.Length == 0) {
                 return null;
             }
 

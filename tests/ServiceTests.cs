@@ -206,6 +206,18 @@ namespace Tests
             Assert.Equal(completed == null, Dialogs.Text("Failed to parse response") != null);
         }
 
+        [Fact]
+        public void A_Gemini_reply_without_candidates_fails_with_the_parse_dialog()
+        {
+            using var project = new Project();
+            using var server = new StubServer(200, "{\"promptFeedback\":{\"blockReason\":\"SAFETY\"}}");
+
+            SendToGemini(project, server);
+
+            Assert.True(_failed);
+            Assert.NotNull(Dialogs.Text("Failed to parse response"));
+        }
+
         [Theory]
         [InlineData(400, "[{\"error\":{\"code\":400,\"message\":\"Key invalid\"}}]", "Request to Google Gemini failed", "Error: HTTP/1.1 400 Bad Request\nMessage: Key invalid")]
         [InlineData(400, "{\"error\":{\"code\":400,\"message\":\"Key invalid\"}}", "Request to Google Gemini failed", "Gemini returned error:\n<b>Key invalid</b>")]
