@@ -255,8 +255,6 @@ namespace AiToolbox.Editor
 			// An empty reply is a failure.
 			if (!string.IsNullOrEmpty(completeText)) completeCallback(completeText);
 			else failureCallback();
-
-			request.Dispose();
 		}
 
 		private static void SetMaxTokens(ref string requestJson)

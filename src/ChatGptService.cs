@@ -272,8 +272,6 @@ namespace AiToolbox.Editor
 
 			if (!string.IsNullOrEmpty(completeText)) completeCallback(completeText);
 			else failureCallback();
-
-			request.Dispose();
 		}
 
 		private static void SetMaxTokens(ref string requestJson)
