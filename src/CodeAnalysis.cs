@@ -140,7 +140,7 @@ namespace AiToolbox.Editor
 
                 var folder = targetFolder != null
                     ? AssetDatabase.GetAssetPath(targetFolder)
-                    : ScriptableSingleton<Settings>.instance.path;
+                    : Settings.instance.path;
                 AssetService.CreateFolder(folder);
                 path = folder + $"/{ToFileName(className)}.cs";
             }
@@ -171,7 +171,7 @@ namespace AiToolbox.Editor
             {
                 var folder = targetFolder != null
                     ? AssetDatabase.GetAssetPath(targetFolder)
-                    : ScriptableSingleton<Settings>.instance.path;
+                    : Settings.instance.path;
                 AssetService.CreateFolder(folder);
                 path = folder + $"/{ToFileName(shaderName)}.shader";
             }
@@ -202,7 +202,7 @@ namespace AiToolbox.Editor
             {
                 var folder = targetFolder != null
                     ? AssetDatabase.GetAssetPath(targetFolder)
-                    : ScriptableSingleton<Settings>.instance.path;
+                    : Settings.instance.path;
                 AssetService.CreateFolder(folder);
                 path = folder + $"/{ToFileName(documentName)}.uxml";
             }

@@ -52,7 +52,7 @@ namespace AiToolbox.Editor
             _targetFolder = targetFolder;
             _saveToHistory = EditorPrefsService.GetSaveToHistory();
             // A timeout of 0 means no limit in this window.
-            _timeout = ScriptableSingleton<Settings>.instance.useTimeout ? ScriptableSingleton<Settings>.instance.timeout : 0;
+            _timeout = Settings.instance.useTimeout ? Settings.instance.timeout : 0;
 
             _prompt = EditorPrefsService.GetPromptDalle();
             _resolutionIndex = EditorPrefsService.GetImageResolutionIndex();
@@ -63,7 +63,7 @@ namespace AiToolbox.Editor
             _isGenerating = false;
         }
 
-        private bool IsApiKeyOk => !string.IsNullOrEmpty(ScriptableSingleton<Settings>.instance.openAiApiKey);
+        private bool IsApiKeyOk => !string.IsNullOrEmpty(Settings.instance.openAiApiKey);
 
         private void OnGUI()
         {
@@ -333,7 +333,7 @@ namespace AiToolbox.Editor
             _cancelCallback = DalleService.Request(fullPrompt, 1, _resolution, _timeout, (Texture2D texture) =>
             {
                 // Save image to folder
-                var folder = _targetFolder != null ? AssetDatabase.GetAssetPath(_targetFolder) : ScriptableSingleton<Settings>.instance.path;
+                var folder = _targetFolder != null ? AssetDatabase.GetAssetPath(_targetFolder) : Settings.instance.path;
                 AssetService.CreateFolder(folder);
 
                 _textureReferences
@@ -460,7 +460,7 @@ namespace AiToolbox.Editor
                     "Create a filename for an image. Do not include the file extension. The image description is the following: \"{0}\". ";
                 // An empty reply or a failed query falls back to the prompt-derived name.
                 ChatGptService.QuickQuery(string.Format(message, _prompt), 0, _timeout,
-                    ScriptableSingleton<Settings>.instance.chatGptModel,
+                    Settings.instance.chatGptModel,
                     resultName => { saveImage.Invoke(string.IsNullOrEmpty(resultName) ? getFilenameFromPrompt.Invoke() : resultName); },
                     () => { saveImage.Invoke(getFilenameFromPrompt.Invoke()); });
             }, AbortQuery, () => _footerText = "Downloading image, please wait");

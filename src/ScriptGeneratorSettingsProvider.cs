@@ -59,7 +59,7 @@ namespace AiToolbox.Editor
             if (!UnityVersionCheck()) return;
             
             // Get a reference to the settings object
-            Settings settings = ScriptableSingleton<Settings>.instance;
+            Settings settings = Settings.instance;
             
             // Check if the user is signed in to Unity
             var unityUserName = CloudProjectSettings.userName;
