@@ -90,7 +90,7 @@ namespace AiToolbox.Editor
 				return;
 			}
 
-			var webRequest = request.SendWebRequest();
+			var operation = request.SendWebRequest();
 			// A positive timeout aborts the request 0.1 seconds before the request's own timeout
 			// would fire, and zero or less falls back to 30 seconds. A timeout of 10 gives 9.9.
 			var timeoutInternal = timeout > 0 ? timeout - 0.1f : 30f;
@@ -109,7 +109,7 @@ namespace AiToolbox.Editor
 
 			// An aborted request completes with an error set, so a timeout reaches failureCallback
 			// through this handler.
-			webRequest.completed += _ =>
+			operation.completed += _ =>
 			{
 				EditorApplication.update -= checkTimeout;
 
@@ -178,7 +178,7 @@ namespace AiToolbox.Editor
 
 			if (request == null) yield break;
 
-			var webRequest = request.SendWebRequest();
+			var operation = request.SendWebRequest();
 
 			var textLength = 0;
 			var completeText = "";
@@ -186,15 +186,15 @@ namespace AiToolbox.Editor
 			var extraPass = false;
 
 			// While the request is not done, or extra pass is not done
-			while (!webRequest.isDone || !extraPass)
+			while (!operation.isDone || !extraPass)
 			{
 				// The loop runs one more pass after isDone turns true, so text that arrived in the
 				// same frame the request finished is still parsed before leaving.
-				extraPass = webRequest.isDone;
+				extraPass = operation.isDone;
 
 				// Azure returns one whole JSON body, so the buffer is parsed once the request is
 				// done and textLength records how much has been handled.
-				if (webRequest.isDone && request.downloadHandler.text.Length > textLength)
+				if (operation.isDone && request.downloadHandler.text.Length > textLength)
 				{
 					if (!string.IsNullOrEmpty(request.error))
 					{

@@ -95,7 +95,7 @@ namespace AiToolbox.Editor
 				return;
 			}
 
-			var webRequest = request.SendWebRequest();
+			var operation = request.SendWebRequest();
 			var timeoutInternal = timeout > 0 ? timeout - 0.1f : 30f;
 			var startTime = Time.realtimeSinceStartup;
 
@@ -110,7 +110,7 @@ namespace AiToolbox.Editor
 			};
 			EditorApplication.update += checkTimeout;
 
-			webRequest.completed += _ =>
+			operation.completed += _ =>
 			{
 				EditorApplication.update -= checkTimeout;
 
@@ -178,7 +178,7 @@ namespace AiToolbox.Editor
 
 			if (request == null) yield break;
 
-			var webRequest = request.SendWebRequest();
+			var operation = request.SendWebRequest();
 
 			var textLength = 0;
 			var completeText = "";
@@ -186,9 +186,9 @@ namespace AiToolbox.Editor
 			var extraPass = false;
 
 			// While the request is not done, or extra pass is not done
-			while (!webRequest.isDone || !extraPass)
+			while (!operation.isDone || !extraPass)
 			{
-				extraPass = webRequest.isDone;
+				extraPass = operation.isDone;
 
 				// textLength marks how much of the growing server-sent-events buffer has been
 				// consumed. Only the new tail is scanned for "data: " events.
@@ -280,7 +280,7 @@ namespace AiToolbox.Editor
 			{
 				// The proxy server needs an explicit limit, so the serialized 0 is swapped for
 				// 2048 instead of being removed.
-				requestJson = requestJson.Replace(",\"max_tokens\":0", $",\"max_tokens\":{2048}");
+				requestJson = requestJson.Replace(",\"max_tokens\":0", ",\"max_tokens\":2048");
 
 				return;
 			}

@@ -32,9 +32,9 @@ namespace AiToolbox.Editor
             {
                 // The shift is 0–31 per input char and cycles through the key; e.g. 'A' (65)
                 // shifts by 1.
-                var multiplier = key[keyIndex] % 32;
-                var localMultiplier = forward ? multiplier : -multiplier;
-                var shiftedChar = (char)(c + localMultiplier);
+                var shift = key[keyIndex] % 32;
+                var signedShift = forward ? shift : -shift;
+                var shiftedChar = (char)(c + signedShift);
                 stringBuilder.Append(shiftedChar);
 
                 keyIndex = (keyIndex + 1) % key.Length;

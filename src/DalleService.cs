@@ -90,7 +90,7 @@ namespace AiToolbox.Editor {
             }
             
             if (!string.IsNullOrEmpty(request.error)) {
-                DevLog.M($"{request.responseCode} {request.error}");
+                DevLog.Log($"{request.responseCode} {request.error}");
                 failureCallback();
                 OpenAiErrorHandler.HandleError(request);
             }
@@ -100,11 +100,11 @@ namespace AiToolbox.Editor {
                 responseCallback();
                 if (request.downloadHandler.data != null) {
                     var response = JsonUtility.FromJson<CreateImageResponse>(request.downloadHandler.text);
-                    DevLog.M("Full response: " + request.downloadHandler.text.Replace('\n', ' '));
+                    DevLog.Log("Full response: " + request.downloadHandler.text.Replace('\n', ' '));
                     
                     using var imageWebRequest = UnityWebRequestTexture.GetTexture(response.data[0].url);
 
-                    DevLog.M("Downloading image from " + response.data[0].url);
+                    DevLog.Log("Downloading image from " + response.data[0].url);
                     var imageAsyncOperation = imageWebRequest.SendWebRequest();
                     while (!imageAsyncOperation.isDone) {
                         yield return null;
@@ -116,8 +116,8 @@ namespace AiToolbox.Editor {
                     }
                     else {
                         var content = DownloadHandlerTexture.GetContent(imageWebRequest);
-                        DevLog.M("Downloaded image from " + response.data[0].url);
-                        DevLog.M($"Image is null: {content == null}");
+                        DevLog.Log("Downloaded image from " + response.data[0].url);
+                        DevLog.Log($"Image is null: {content == null}");
 
                         completeCallback(content);
                     }
@@ -133,13 +133,13 @@ namespace AiToolbox.Editor {
             var form = new WWWForm();
             form.AddField("prompt", imageRequest.prompt);
             if (image != null) {
-                DevLog.M($"Adding image to request: {image}");
+                DevLog.Log($"Adding image to request: {image}");
                 var imageData = image.EncodeToPNG();
                 form.AddBinaryData("image", imageData);
             }
 
             if (mask != null) {
-                DevLog.M($"Adding mask to request: {mask}");
+                DevLog.Log($"Adding mask to request: {mask}");
                 var maskData = mask.EncodeToPNG();
                 form.AddBinaryData("mask", maskData);
             }
@@ -209,7 +209,7 @@ namespace AiToolbox.Editor {
                 return null;
             }
 
-            DevLog.M("Created request to " + url);
+            DevLog.Log("Created request to " + url);
             
             return webRequest;
         }

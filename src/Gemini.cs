@@ -137,9 +137,7 @@ namespace AiToolbox.Editor {
                 return null;
             }
 
-            var result = candidate.content.parts.Aggregate(string.Empty, (current, part) => current + part.text);
-
-            return result;
+            return candidate.content.parts.Aggregate(string.Empty, (current, part) => current + part.text);
         }
 
         /// <summary>
@@ -185,12 +183,12 @@ namespace AiToolbox.Editor {
                 catch (Exception) {
                     // The error is not an array, so try to parse it as a single error object
                     try {
-                        var parsedError2 = JsonUtility.FromJson<VertexAiTypes.ErrorResponse>(request.downloadHandler.text);
+                        var singleError = JsonUtility.FromJson<VertexAiTypes.ErrorResponse>(request.downloadHandler.text);
                         DialogWindow.Show(DialogWindow.Severity.Error, $"Request to {Chatbot.Gemini.Name()} failed",
-                            $"Gemini returned error:\n<b>{parsedError2.error.message}</b>",
+                            $"Gemini returned error:\n<b>{singleError.error.message}</b>",
                             new[]
                             {
-                                new DialogWindow.Button("Log to Console", () => Debug.Log(parsedError2.error.message)),
+                                new DialogWindow.Button("Log to Console", () => Debug.Log(singleError.error.message)),
                                 new DialogWindow.Button($"{Chatbot.Gemini.Name()} Setup Guide", () => Application.OpenURL("https://docs.vendor.example/gemini-set-up/")),
                                 new DialogWindow.Button("Open AI Studio", () => Application.OpenURL("https://aistudio.google.com/"))
                             });

@@ -153,7 +153,7 @@ namespace AiToolbox.Editor
                        (_targetFile is MonoImporter || _targetFile is ShaderImporter ? AssetService.Load(_targetFile) : null);
             var fullPrompt = PromptBuilder.Compose(_type, _prompt, code);
 
-            DevLog.M($"Core prompt: {_prompt}\n Full prompt: {fullPrompt}");
+            DevLog.Log($"Core prompt: {_prompt}\n Full prompt: {fullPrompt}");
 
             var window = GetWindow<StreamingResultsWindow>(true);
 

@@ -326,7 +326,7 @@ namespace AiToolbox.Editor
         {
             var fullPrompt = PromptBuilder.Compose(AssetType.Textures, _prompt);
 
-            DevLog.M($"Core prompt: {_prompt}\n Full prompt: {fullPrompt}");
+            DevLog.Log($"Core prompt: {_prompt}\n Full prompt: {fullPrompt}");
 
             // The flow is: the image arrives, a file name is requested from ChatGPT, the file is
             // saved, and the image is optionally inpainted for tiling.
@@ -360,7 +360,7 @@ namespace AiToolbox.Editor
                         .Select(c => invalidFileNameChars.Contains(c) || c == '/' || c == '\\' ? '_' : c)
                         .ToArray());
                     var path = folder + "/" + fileName + ".png";
-                    DevLog.M($"Saving image to folder, name, extension: {path}");
+                    DevLog.Log($"Saving image to folder, name, extension: {path}");
 
                     // Deleting before the collision check lets a regenerated image reuse the
                     // discarded name.
@@ -391,7 +391,7 @@ namespace AiToolbox.Editor
                     {
                         // Retry with regenerated file name
                         path = folder + "/" + getFilenameFromPrompt.Invoke() + ".png";
-                        DevLog.M($"Invalid name, retrying with: {path}");
+                        DevLog.Log($"Invalid name, retrying with: {path}");
                         try
                         {
                             File.WriteAllBytes(path, bytes);
@@ -416,7 +416,7 @@ namespace AiToolbox.Editor
                     // Refresh is required before LoadAssetAtPath can see the newly written file.
                     AssetDatabase.Refresh();
                     _preview = AssetDatabase.LoadAssetAtPath<Texture2D>(path);
-                    DevLog.M($"Image saved to: {path}. Preview: {_preview}");
+                    DevLog.Log($"Image saved to: {path}. Preview: {_preview}");
 
                     // Sample some pixels for the average color
                     _averageColor = Color.black;
@@ -472,7 +472,7 @@ namespace AiToolbox.Editor
 
         private void AbortQuery()
         {
-            DevLog.M("<b>[DALL·E]</b> Image generation failed.");
+            DevLog.Log("<b>[DALL·E]</b> Image generation failed.");
             _isGenerating = false;
             Close();
         }

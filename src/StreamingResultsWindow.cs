@@ -568,7 +568,7 @@ namespace AiToolbox.Editor
                                            "I do not need any explanation, only the code body." +
                                            "The current broken code is below.\n" + _code;
                     
-                    DevLog.M(requestPrompt);
+                    DevLog.Log(requestPrompt);
 
                     Action cancelCallback = window.StreamFrom(_chatbot, requestPrompt, 0, Settings.instance.timeout);
 

@@ -9,13 +9,13 @@ namespace AiToolbox.Editor
 {
     internal static class SyntaxHighlight
     {
-        private const string CodePattern1 =
+        private const string KeywordPattern =
             @"\b(class|public|private|protected|static|void|new|return|if|else|for|foreach|in|while|do|switch|case|break|continue|try|catch|finally|throw|using|namespace|this|base|override|abstract|sealed|virtual|partial|internal|readonly|const|event|operator|implicit|explicit|params|ref|out|as|is|typeof|sizeof|yield|async|await|get|set|add|remove|value|var|dynamic|partial|global|extern|new)\b";
 
-        private const string CodePattern2 =
+        private const string AttributePattern =
             @"\b(Tooltip|SerializeField|HideInInspector|Range|Multiline|TextArea|Header|Space|RequireComponent)\b";
 
-        private const string CodePattern3 =
+        private const string UnityTypePattern =
             @"\b(MonoBehaviour|GameObject|Transform|Vector2|Vector3|Vector4|Quaternion|Color|Color32|Rect|Bounds|Ray|Ray2D|Matrix4x4|Time|Mathf|Random|Application|Input|Object|Physics|Physics2D|Camera|Debug|TextAsset|Shader|Material|Texture|Texture2D|RenderTexture|Cubemap|RenderSettings|QualitySettings|GL|Graphics|Screen|Resources|AssetDatabase|AssetBundle|PlayerPrefs|PlayerPrefsException|SystemInfo|WaitForSeconds|WaitForFixedUpdate|WaitForEndOfFrame|Coroutine|AsyncOperation|YieldInstruction|Random|Mathf|MathfInternal|PlayerSettings|Cursor|Android|iPhone|iOS|Tizen|tvOS|WatchOS|Windows)\b";
 
         /// <summary>
@@ -53,13 +53,13 @@ namespace AiToolbox.Editor
         /// </summary>
         internal static string BoldKeywords(string code)
         {
-            var codeRegex = new Regex(CodePattern1);
+            var codeRegex = new Regex(KeywordPattern);
             code = codeRegex.Replace(code, "<b>$1</b>");
 
-            codeRegex = new Regex(CodePattern2);
+            codeRegex = new Regex(AttributePattern);
             code = codeRegex.Replace(code, "<b>$1</b>");
 
-            codeRegex = new Regex(CodePattern3);
+            codeRegex = new Regex(UnityTypePattern);
             code = codeRegex.Replace(code, "<b>$1</b>");
 
             return code;
