@@ -158,11 +158,11 @@ namespace AiToolbox.Editor
                         EditorGUI.EndDisabledGroup();
                     }
 
-                    // Despite its name, this holds the disabled flag. The toggle shows "enabled"
-                    // (the inverse) and stores the inverse of the result.
-                    var isEnabled = PromptsDisabled[index];
+                    // The toggle shows "enabled" (the inverse of the flag) and stores the inverse
+                    // of the result.
+                    var isDisabled = PromptsDisabled[index];
                     var toggleRect = new Rect(rect.x + rect.width - 40, rect.y, 20, rect.height);
-                    PromptsDisabled[index] = !EditorGUI.Toggle(toggleRect, !isEnabled);
+                    PromptsDisabled[index] = !EditorGUI.Toggle(toggleRect, !isDisabled);
 
                     var deleteRect = new Rect(rect.x + rect.width - 20, rect.y + 1, 20, rect.height);
                     var content = EditorGUIUtility.IconContent("TreeEditor.Trash");

@@ -6,7 +6,7 @@ namespace AiToolbox.Editor
     public static class MonoBehaviourContextMenuItem
     {
         [MenuItem("CONTEXT/MonoBehaviour/Edit Script with ChatGPT", false, 610)]
-        public static void GenerateScript(MenuCommand command)
+        public static void EditScript(MenuCommand command)
         {
             // command.context is the inspected component, and its MonoScript asset gives the
             // importer of the script file to edit.
@@ -22,7 +22,7 @@ namespace AiToolbox.Editor
         /// Appears in the inspector context menu of a shader asset.
         /// </summary>
         [MenuItem("CONTEXT/Shader/Edit Shader with ChatGPT", false, 610)]
-        public static void GenerateShader(MenuCommand command)
+        public static void EditShader(MenuCommand command)
         {
             var shader = command.context as Shader;
             var shaderImporter =

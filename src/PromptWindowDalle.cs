@@ -218,9 +218,9 @@ namespace AiToolbox.Editor
             var generateContent = new GUIContent(_preview == null ? "Generate" : "Save and Regenerate",
                 "Starts the image generation process. [Ctrl+Enter / Cmd+Enter]");
             // Ctrl or Cmd with Return triggers the same path as the Generate button.
-            var isDeHotKeyDown = Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Return &&
-                                 (Event.current.modifiers & (EventModifiers.Control | EventModifiers.Command)) != 0;
-            if (GUILayout.Button(generateContent) || isDeHotKeyDown)
+            var isHotKeyDown = Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Return &&
+                               (Event.current.modifiers & (EventModifiers.Control | EventModifiers.Command)) != 0;
+            if (GUILayout.Button(generateContent) || isHotKeyDown)
             {
                 // Generate keeps the previous image; Discard and Regenerate sets the flag so the
                 // previous file is deleted when the new one is saved.
@@ -433,12 +433,12 @@ namespace AiToolbox.Editor
                     if (_tileable)
                     {
                         _footerText = "Tiling the image, please wait";
-                        var (finalImage, imageToInpaint) =
+                        var (rearrangedTexture, mask) =
                             ImageTiling.PrepareForInpainting(texture, _seamSize);
                         // Replacing the cancel callback makes Cancel target the inpainting
                         // request.
                         _cancelCallback =
-                            DalleService.Request(_prompt, 1, _resolution, finalImage, imageToInpaint, _timeout,
+                            DalleService.Request(_prompt, 1, _resolution, rearrangedTexture, mask, _timeout,
                                 (Texture2D result) =>
                                 {
                                     _isGenerating = false;

@@ -552,10 +552,10 @@ namespace AiToolbox.Editor
             EditorGUILayout.BeginHorizontal();
             temperature = EditorGUILayout.Slider(new GUIContent("Default temperature", "Temperature controls randomness: Lower values result in less random results. As the temperature approaches zero, the model becomes deterministic and repetitive. Higher values result in more random results."), temperature, 0f, 1f);
             // Info icon with tooltip text
-            Rect rect5 = GUILayoutUtility.GetRect(20, 20, GUILayout.ExpandWidth(false));
-            GUIContent content = EditorGUIUtility.IconContent("Info");
-            content.tooltip = "Temperature controls randomness: Lower values result in less random results. As the temperature approaches zero, the model becomes deterministic and repetitive. Higher values result in more random results.";
-            GUI.Button(rect5, content, EditorStyles.label);
+            Rect temperatureInfoRect = GUILayoutUtility.GetRect(20, 20, GUILayout.ExpandWidth(false));
+            GUIContent temperatureInfoContent = EditorGUIUtility.IconContent("Info");
+            temperatureInfoContent.tooltip = "Temperature controls randomness: Lower values result in less random results. As the temperature approaches zero, the model becomes deterministic and repetitive. Higher values result in more random results.";
+            GUI.Button(temperatureInfoRect, temperatureInfoContent, EditorStyles.label);
             EditorGUILayout.EndHorizontal();
             
             // Reset indent level
@@ -638,10 +638,10 @@ namespace AiToolbox.Editor
             EditorGUILayout.Space(10);
             EditorGUILayout.BeginHorizontal();
             EditorGUILayout.LabelField(new GUIContent("Prompt History", "View the history of prompts you've used to generate assets."), EditorStyles.boldLabel);
-            Rect rect4 = GUILayoutUtility.GetRect(20, 20, GUILayout.ExpandWidth(false));
-            GUIContent content3 = EditorGUIUtility.IconContent("Info");
-            content3.tooltip = "View the history of prompts you've used to generate assets.";
-            GUI.Button(rect4, content3, EditorStyles.label);
+            Rect historyInfoRect = GUILayoutUtility.GetRect(20, 20, GUILayout.ExpandWidth(false));
+            GUIContent historyInfoContent = EditorGUIUtility.IconContent("Info");
+            historyInfoContent.tooltip = "View the history of prompts you've used to generate assets.";
+            GUI.Button(historyInfoRect, historyInfoContent, EditorStyles.label);
             EditorGUILayout.EndHorizontal();
             
             // Button to show prompt history

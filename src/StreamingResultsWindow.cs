@@ -673,12 +673,12 @@ namespace AiToolbox.Editor
                 // Accept for that same event.
                 _openFileWhenDone |= (Event.current.control || Event.current.command) && Event.current.keyCode == KeyCode.Return;
                 
-                var acceptContent = new GUIStyle(EditorStyles.miniButtonRight)
+                var acceptStyle = new GUIStyle(EditorStyles.miniButtonRight)
                 {
                     fontStyle = FontStyle.Bold
                 };
                 // Any Return key event counts as Accept, including Ctrl/Cmd+Enter.
-                if (GUILayout.Button(new GUIContent("Accept", "Save the generated script. [Enter]"), acceptContent, multipleButtons) || Event.current.keyCode == KeyCode.Return)
+                if (GUILayout.Button(new GUIContent("Accept", "Save the generated script. [Enter]"), acceptStyle, multipleButtons) || Event.current.keyCode == KeyCode.Return)
                 {
                     Accept();
                 }
@@ -823,9 +823,9 @@ namespace AiToolbox.Editor
             if (script != null)
             {
                 // The component is added to the asset loaded from the target file's path. If no
-                // GameObject is at that path, newComponent is null.
-                var newComponent = AssetDatabase.LoadAssetAtPath<GameObject>(AssetDatabase.GetAssetPath(_targetFile));
-                var component    = newComponent.AddComponent(script.GetClass());
+                // GameObject is at that path, prefab is null.
+                var prefab    = AssetDatabase.LoadAssetAtPath<GameObject>(AssetDatabase.GetAssetPath(_targetFile));
+                var component = prefab.AddComponent(script.GetClass());
                 
                 if (component != null)
                 {
